@@ -1,0 +1,280 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Collections.Specialized;
+using System.Text;
+using System.Diagnostics;
+using System.IO;
+
+namespace QuaviTro
+{
+    /// <summary>
+    /// Each helper opens and closes its own K_Sql connection. Failure handling differs: some
+    /// methods return an empty result, and others let the exception reach the caller.
+    /// </summary>
+    public static class ToolBox
+    {
+        #region METHODES PUBLIQUES
+
+        /// <summary>
+        /// Returns the group ids. On failure it returns the ids collected so far and puts the
+        /// exception text in _message. _message stays empty on success.
+        /// </summary>
+        public static List<int> ListeDesGroupes(out string _message)
+        {
+            _message = string.Empty;
+            List<int> _maListe = new List<int>();
+            try	
+	        {	        
+		        K_Sql _mySql = new K_Sql();
+                _mySql.OuvreConnection();
+                DataTable _myDT = _mySql.ListeDesGroupes();
+                // The DataTable is already filled, so the rows can be read after the connection is
+                // closed.
+                _mySql.FermeConnection();
+                for (int i = 0; i < _myDT.Rows.Count; i++)
+                {
+                    _maListe.Add(Int32.Parse(_myDT.Rows[i]["id"].ToString()));
+                }
+	        }
+	        catch (Exception ex)
+	        {
+                _message = ex.Message;  
+	        }
+            
+            return _maListe;
+        }
+        /// <summary>
+        /// retourne toutes les lignes de la liste des groupes
+        /// </summary>
+        /// <returns></returns>
+        public static DataTable ListeDesGroupesLibelle()
+        {
+            try
+            {
+                K_Sql _mySql = new K_Sql();
+                _mySql.OuvreConnection();
+                DataTable _myDT = _mySql.ListeDesGroupesLibelle(); ;
+                _mySql.FermeConnection();
+                return _myDT;
+            }
+            catch (Exception)
+            {
+                // A failure gives a table with no columns, so callers that index by column name
+                // will throw.
+                return new DataTable();
+            }
+            
+        }
+        /// <summary>
+        /// Liste des serveurs avec groupe
+        /// </summary>
+        /// <returns></returns>
+        public static List<int> ListeDesServeur()
+        {
+            // There is no try/catch here, so database or parse errors propagate to the caller.
+            K_Sql _mySql = new K_Sql();
+            _mySql.OuvreConnection();
+            DataTable _myDT = _mySql.ListeDesServeur();
+            _mySql.FermeConnection();
+            List<int> _maListe = new List<int>();
+            for (int i = 0; i < _myDT.Rows.Count; i++)
+            {
+                _maListe.Add(Int32.Parse(_myDT.Rows[i]["id"].ToString()));
+            }
+            return _maListe;
+        }
+        /// <summary>
+        /// Liste des serveurs triée par groupe
+        /// </summary>
+        /// <returns></returns>
+        public static List<int> ListeDesServeurTrieGroupe()
+        {
+            K_Sql _mySql = new K_Sql();
+            _mySql.OuvreConnection();
+            // The row order, and so the list order, comes from the query.
+            DataTable _myDT = _mySql.ListeDesServeurTrieGroupe();
+            _mySql.FermeConnection();
+            List<int> _maListe = new List<int>();
+            for (int i = 0; i < _myDT.Rows.Count; i++)
+            {
+                _maListe.Add(Int32.Parse(_myDT.Rows[i]["id"].ToString()));
+            }
+            return _maListe;
+        }
+        /// <summary>
+        /// Liste des serveurs avec nom de serveur
+        /// </summary>
+        /// <returns></returns>
+        public static DataTable ListeDesServeurLibelle()
+        {
+            K_Sql _mySql = new K_Sql();
+            _mySql.OuvreConnection();
+            DataTable _myDT = _mySql.ListeDesServeurLibelle();
+            _mySql.FermeConnection();
+            return _myDT;
+        }
+        /// <summary>
+        /// Extraire le script d'une view, d'une SP, d'une fonction ou d'un trigger
+        /// </summary>
+        /// <param name="monScriptCollec">le script</param>
+        /// <returns>une string</returns>
+        public static string ConstructeurScript(StringCollection monScriptCollec)
+        {
+            StringBuilder _monRetour = new StringBuilder();
+            for (int i = 0; i < monScriptCollec.Count; i++)
+            {
+                // AppendLine adds its own newline after the one appended here, so every statement
+                // is followed by a blank line. On Windows, "A" and "B" give "A\r\n\r\nB\r\n\r\n".
+                _monRetour.AppendLine(monScriptCollec[i].ToString() + Environment.NewLine);
+            }
+            return _monRetour.ToString();
+        }
+        /// <summary>
+        /// retourne la liste des erreurs marqués comme déjà lu pour le dashboard
+        /// </summary>
+        /// <returns></returns>
+        public static Dictionary<int, DateTime> GetDashboardErrorDejaLu()
+        {
+            K_Sql _mySql;
+            DataTable _myDt;
+            // Only the database step is guarded. A duplicate instanceid throws ArgumentException
+            // from Add, and an unparsable date throws FormatException; both reach the caller.
+            try
+            {
+                _mySql = new K_Sql();
+                _mySql.OuvreConnection();
+                _myDt = _mySql.GetDashboardErrorDejaLu();
+                _mySql.FermeConnection();
+            }
+            catch (Exception)
+            {
+                return new Dictionary<int, DateTime>();
+            }
+            Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
+            for (int i = 0; i < _myDt.Rows.Count; i++)
+            {
+                _maRetour.Add(Int32.Parse(_myDt.Rows[i]["instanceid"].ToString()), DateTime.Parse(_myDt.Rows[i]["dateerrormarkread"].ToString()));
+            }
+            _myDt.Dispose();
+            return _maRetour;
+        }
+        /// <summary>
+        /// retourne la liste des jobs marqués comme déjà lu pour le dashboard
+        /// </summary>
+        /// <returns></returns>
+        public static Dictionary<int, DateTime> GetDashboardJobDejaLu()
+        {
+            K_Sql _mySql;
+            DataTable _myDt;
+            try
+            {
+                _mySql = new K_Sql();
+                _mySql.OuvreConnection();
+                _myDt = _mySql.GetDashboardJobDejaLu();
+                _mySql.FermeConnection();
+            }
+            catch (Exception)
+            {
+                return new Dictionary<int, DateTime>();
+            }
+            Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
+            for (int i = 0; i < _myDt.Rows.Count; i++)
+            {
+                _maRetour.Add(Int32.Parse(_myDt.Rows[i]["instanceid"].ToString()), DateTime.Parse(_myDt.Rows[i]["datejobmarkread"].ToString()));
+            }
+            _myDt.Dispose();
+            return _maRetour;
+        }
+        /// <summary>
+        /// retourne la liste des erreurs SSRS marqués comme déjà lu pour le dashboard
+        /// </summary>
+        /// <returns></returns>
+        public static Dictionary<int, DateTime> GetDashboardSSRSDejaLu()
+        {
+            Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
+            // Here parsing is inside the try, so a duplicate instanceid or a bad date returns an
+            // empty dictionary and drops the rows already added.
+            try
+            {
+                K_Sql _mySql = new K_Sql();
+                _mySql.OuvreConnection();
+                DataTable _myDt = _mySql.GetDashboardSSRSDejaLu();
+                _mySql.FermeConnection();
+                
+                for (int i = 0; i < _myDt.Rows.Count; i++)
+                {
+                    _maRetour.Add(Int32.Parse(_myDt.Rows[i]["instanceid"].ToString()), DateTime.Parse(_myDt.Rows[i]["dateSSRSmarkread"].ToString()));
+                }
+                _myDt.Dispose();
+            }
+            catch (Exception)
+            {
+                return new Dictionary<int, DateTime>();
+            }
+            
+            return _maRetour;
+        }
+        /// <summary>
+        /// Log les erreurs dans un fichier log et en event log
+        /// </summary>
+        /// <param name="ex">l'exception</param>
+        public static void LogErreur(Exception ex)
+        {
+            // "Kankuru.log" is resolved against the process's current directory. FileMode.Append
+            // creates the file if it does not exist.
+            try
+            {
+                // on log dans un fichier
+                Stream fs = new FileStream("Kankuru.log", FileMode.Append);
+                StreamWriter m_streamWriter = new StreamWriter(fs);
+                m_streamWriter.WriteLine(System.DateTime.Now.ToString() + " : " + ex.Message);
+                if (ex.InnerException != null)
+                {
+                    m_streamWriter.WriteLine(ex.InnerException.Message);
+                }
+                m_streamWriter.WriteLine(ex.StackTrace);
+                m_streamWriter.Close();
+                fs.Close();
+                m_streamWriter.Dispose();
+                fs.Dispose();
+            }
+            catch (Exception)
+            {
+            }
+            // This is a separate try, so a failure writing the file does not stop the event-log
+            // entry. Neither block lets an exception leave LogErreur.
+            try
+            {
+                // On log dans l'eventlog
+
+                string _sSource;
+                string _sLog;
+
+                _sSource = "Kankuru";
+                _sLog = "Application";
+
+                // SourceExists and CreateEventSource usually need administrative rights. Without
+                // them they throw, and only the file entry remains.
+                if (!EventLog.SourceExists(_sSource))
+                    EventLog.CreateEventSource(_sSource, _sLog);
+                string _monTexteError = ex.Message;
+                if (ex.InnerException != null)
+                {
+                    _monTexteError += Environment.NewLine + ex.InnerException.Message;
+                }
+                _monTexteError +=  Environment.NewLine + ex.StackTrace;
+
+                // The text matches the file entry except for the timestamp, which the event log
+                // records by itself.
+                EventLog.WriteEntry(_sSource,_monTexteError, EventLogEntryType.Error);
+            }
+            catch (Exception)
+            {  
+            }
+        
+        }
+
+        #endregion
+    }
+}
