@@ -1260,6 +1260,50 @@ END");
             conn.Disconnect();
         }
 
+        public static void ExecuteMAJ_1_2_9_0()
+        {
+            string instance;
+            string catalog;
+            string authmode;
+            string uid;
+            string psw;
+            string updateAuto;
+            string theme;
+            string autoStartDashboard;
+            string autoCollapseDashboard;
+            string enableHistory;
+            GetRegistreConfig(out instance, out catalog, out authmode, out uid, out psw, out updateAuto, out theme, out autoStartDashboard, out autoCollapseDashboard, out enableHistory);
+
+            ServerConnection conn = GetConn();
+            Server srv = new Server(conn);
+            Database kankuruDb = srv.Databases[catalog];
+
+            try
+            {
+                // One downtime window per instance, keyed on instanceid: SetDowntime replaces it.
+                kankuruDb.ExecuteWithResults(@"
+IF NOT EXISTS(select * from sys.tables where name = 'k_downtime')
+BEGIN
+	CREATE TABLE [dbo].[k_downtime](
+		[instanceid] [int] NOT NULL,
+		[datedebut] [datetime] NOT NULL,
+		[datefin] [datetime] NOT NULL,
+	 CONSTRAINT [PK_k_downtime] PRIMARY KEY CLUSTERED 
+	(
+		[instanceid] ASC
+	)
+	)
+END");
+                kankuruDb.ExecuteWithResults("delete version; insert into version(version) values ('1.2.9.0')");
+            }
+            catch (Exception exc)
+            {
+                throw exc;
+            }
+
+            conn.Disconnect();
+        }
+
         /// <summary>
         /// The connection is not opened here. SMO opens it when the first command runs, and each
         /// caller disconnects it at the end.

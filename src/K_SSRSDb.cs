@@ -4,6 +4,14 @@ using System.Runtime.Caching;
 
 namespace QuaviTro
 {
+    /// <summary>
+    /// Délai de connexion, en secondes, des lectures sur la base du serveur de rapports
+    /// </summary>
+    public enum ConstanteSSRSConnectionType
+    {
+        readModel = 4
+    }
+
     public class K_SSRSDb
     {
         private int _instanceId;

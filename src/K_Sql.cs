@@ -2950,6 +2950,20 @@ WHERE id = @id";
         }
 
         /// <summary>
+        /// Every instance's entries of that type older than the given number of days are removed.
+        /// </summary>
+        public void DashboardDeleteHistory(string _typeSauvegarde, int _jours)
+        {
+            string v_request = "delete dbo.k_dashboard_historique where typesauvegarde = @typesauvegarde and horodatage < @horodatage";
+
+            SqlCommand v_sqlCommand = new SqlCommand(v_request, _maConn);
+            v_sqlCommand.Parameters.Add(new SqlParameter("typesauvegarde", _typeSauvegarde));
+            v_sqlCommand.Parameters.Add(new SqlParameter("horodatage", DateTime.Now.AddDays(-_jours)));
+            v_sqlCommand.ExecuteNonQuery();
+            v_sqlCommand.Dispose();
+        }
+
+        /// <summary>
         /// With no matching rows, max returns a single row holding null rather than an empty table.
         /// </summary>
         public DataTable DashboardHistoriqueLastDate(string _typeSauvegarde, int _instanceId, string _libelle)
@@ -3263,6 +3277,73 @@ FROM dbo.k_header";
 
             DataTable tbl = new DataTable();
 
+            SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
+            v_sqlCommand.Fill(tbl);
+            v_sqlCommand.Dispose();
+
+            return tbl;
+        }
+
+        /// <summary>
+        /// Deleting then inserting makes this a replace: an instance has one downtime window.
+        /// </summary>
+        public void SetDowntime(int _instanceId, DateTime _debut, DateTime _fin)
+        {
+            string v_request = @"delete k_downtime where instanceid = @INSTANCE;insert into k_downtime(instanceid, datedebut, datefin) values (@INSTANCE, @DEBUT, @FIN)";
+
+            SqlCommand v_sqlCommand = new SqlCommand(v_request, _maConn);
+            v_sqlCommand.Parameters.Add(new SqlParameter("INSTANCE", _instanceId));
+            v_sqlCommand.Parameters.Add(new SqlParameter("DEBUT", _debut));
+            v_sqlCommand.Parameters.Add(new SqlParameter("FIN", _fin));
+            v_sqlCommand.ExecuteNonQuery();
+            v_sqlCommand.Dispose();
+        }
+
+        /// <summary>
+        /// The instances whose downtime window holds the current local time.
+        /// </summary>
+        public DataTable GetDowntime()
+        {
+            string v_select = "SELECT instanceid as id FROM k_downtime (nolock) where datedebut <= @NOW and datefin >= @NOW";
+
+            DataTable tbl = new DataTable();
+            SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
+            v_sqlCommand.SelectCommand.Parameters.Add(new SqlParameter("@NOW", DateTime.Now));
+            v_sqlCommand.Fill(tbl);
+            v_sqlCommand.Dispose();
+
+            return tbl;
+        }
+
+        public DataTable GetDowntimeActiveList()
+        {
+            string v_select = @"SELECT d.instanceid, i.name as instancename, s.name as servername, d.datedebut, d.datefin
+FROM k_downtime d (nolock)
+    inner join k_instances i (nolock) on d.instanceid = i.id
+    inner join k_serveur s (nolock) on i.k_serveur_id = s.id
+where d.datedebut <= @NOW and d.datefin >= @NOW";
+
+            DataTable tbl = new DataTable();
+            SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
+            v_sqlCommand.SelectCommand.Parameters.Add(new SqlParameter("@NOW", DateTime.Now));
+            v_sqlCommand.Fill(tbl);
+            v_sqlCommand.Dispose();
+
+            return tbl;
+        }
+
+        /// <summary>
+        /// The ten windows that end last, past or not, latest first.
+        /// </summary>
+        public DataTable GetDowntimeTopRecentList()
+        {
+            string v_select = @"SELECT TOP 10 d.instanceid, i.name as instancename, s.name as servername, d.datedebut, d.datefin
+FROM k_downtime d (nolock)
+    inner join k_instances i (nolock) on d.instanceid = i.id
+    inner join k_serveur s (nolock) on i.k_serveur_id = s.id
+order by d.datefin desc";
+
+            DataTable tbl = new DataTable();
             SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
             v_sqlCommand.Fill(tbl);
             v_sqlCommand.Dispose();

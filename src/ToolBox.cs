@@ -115,6 +115,47 @@ namespace QuaviTro
             return _myDT;
         }
         /// <summary>
+        /// Enregistre un serveur et son instance dans un groupe, en créant ce qui n'existe pas
+        /// encore. Un groupe vide ou "Default Group" est le groupe 0, qui n'a pas de ligne.
+        /// </summary>
+        public static void BulkInsertServer(string _groupe, string _couleur, string _serveur, string _serveurDescription, string _ipName, string _instance, string _instanceDescription, int _port, int _authMode, string _login, string _password)
+        {
+            K_Sql _mySql = new K_Sql();
+            _mySql.OuvreConnection();
+            try
+            {
+                // Groupe
+                int _groupeId = 0;
+                if (!string.IsNullOrEmpty(_groupe) && _groupe != "Default Group")
+                {
+                    _groupeId = _mySql.K_Groupe_Get_Id(_groupe);
+                    if (_groupeId == 0)
+                    {
+                        _mySql.K_Groupe_Creer(_groupe, _couleur ?? string.Empty);
+                        _groupeId = _mySql.K_Groupe_Get_Id(_groupe);
+                    }
+                }
+
+                // Serveur
+                int _serveurId = _mySql.K_Serveur_Get_Id(_serveur ?? string.Empty);
+                if (_serveurId == 0)
+                {
+                    _mySql.K_Serveur_Creer(_serveur ?? string.Empty, _serveurDescription ?? string.Empty, _ipName ?? string.Empty, _groupeId.ToString());
+                    _serveurId = _mySql.K_Serveur_Get_Id(_serveur ?? string.Empty);
+                }
+
+                // Instance
+                if (_mySql.K_Instance_ExisteDeja(_instance, _serveurId, 0) == 0)
+                {
+                    _mySql.K_Instance_Creer(_instance ?? string.Empty, _instanceDescription ?? string.Empty, _port.ToString(), _authMode, _login ?? string.Empty, _password ?? string.Empty, _serveurId);
+                }
+            }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
+        }
+        /// <summary>
         /// Extraire le script d'une view, d'une SP, d'une fonction ou d'un trigger
         /// </summary>
         /// <param name="monScriptCollec">le script</param>
