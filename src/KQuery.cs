@@ -92,11 +92,11 @@ namespace QuaviTro
             }
 
             var sb = new StringBuilder();
-            // Every newline or whitespace token becomes a single space. All other tokens,
-            // including comments, are copied as they are.
+            // Every whitespace token, newlines included, becomes a single space. All other
+            // tokens, including comments, are copied as they are.
             foreach (var token in fragment.ScriptTokenStream)
             {
-                if (token.TokenType != TSqlTokenType.Return && token.TokenType != TSqlTokenType.WhiteSpace)
+                if (token.TokenType != TSqlTokenType.WhiteSpace)
                 {
                     sb.Append(token.Text);
                 }
@@ -206,16 +206,14 @@ namespace QuaviTro
         }
 
         /// <summary>
-        /// A regular identifier is copied as it is. A quoted identifier has its token text wrapped
-        /// in brackets. Any other token type throws.
+        /// A regular or quoted identifier is copied as it is: a quoted identifier's token text
+        /// already holds its brackets. Any other token type throws.
         /// </summary>
         static void GetQuotedIdentifier(TSqlParserToken token, StringBuilder sb)
         {
             switch (token.TokenType)
             {
                 case TSqlTokenType.QuotedIdentifier:
-                    sb.Append('[').Append(token.Text).Append(']');
-                    break;
                 case TSqlTokenType.Identifier:
                     sb.Append(token.Text);
                     break;

@@ -338,7 +338,7 @@ order by reserved desc";
                                 string permission = string.Empty;
                                 if (p.PermissionType != null) { permission = p.PermissionType.ToString(); }
                                 string schema = p.ObjectSchema;
-                                string objetName = p.ObjectSchema;
+                                string objetName = p.ObjectName;
                                 if (objetName != schema)
                                 {
                                     string ligne = statut + " " + permission + " ON " + schema + "." + objetName + " TO " + user2Gant;
