@@ -2075,7 +2075,7 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                     _profiler.PhysicalRead = long.Parse(_m["physicalread"].ToString());
                     _profiler.DatabaseId = int.Parse(_m["database_id"].ToString());
                     _profiler.ObjectId = int.Parse(_m["object_id"].ToString());
-                    _profiler.PlanHandle = _m["plan_handle"].ToString();
+                    _profiler.PlanHandle = "0x" + BitConverter.ToString((byte[])_m["plan_handle"]).Replace("-", "");
 
                     // Ajouter dans la liste
                     monGraphique.Add(_profiler);

@@ -16,7 +16,6 @@ namespace SqlServerStandIn
                 return;
             SqliteFunction.RegisterFunction(typeof(GetDate));
             SqliteFunction.RegisterFunction(typeof(DateAdd));
-            SqliteFunction.RegisterFunction(typeof(IsNull));
             _enregistrees = true;
         }
 
@@ -26,15 +25,6 @@ namespace SqlServerStandIn
             public override object Invoke(object[] args)
             {
                 return Valeurs.TexteDate(DateTime.Now);
-            }
-        }
-
-        [SqliteFunction(Name = "ISNULL", Arguments = 2, FuncType = FunctionType.Scalar)]
-        private class IsNull : SqliteFunction
-        {
-            public override object Invoke(object[] args)
-            {
-                return args[0] == null || args[0] is DBNull ? args[1] : args[0];
             }
         }
 

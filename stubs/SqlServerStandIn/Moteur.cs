@@ -285,18 +285,24 @@ namespace SqlServerStandIn
             string nom = f.FunctionName.Value.ToUpperInvariant();
             switch (nom)
             {
+                case "ISNULL":
+                    // SQLite reads ISNULL as an operator; IFNULL is the same function
+                    Remplacer(f.FunctionName, () => "IFNULL");
+                    break;
                 case "DATEADD":
                     // The date part is a word, not a column: it goes to DATEADD as text
-                    if (f.Parameters.Count == 3 && f.Parameters[0] is ColumnReferenceExpression)
+                    if (f.Parameters.Count == 3 && _jetons[f.Parameters[0].FirstTokenIndex].TokenType == TSqlTokenType.Identifier)
                         Remplacer(f.Parameters[0], () => "'" + _jetons[f.Parameters[0].FirstTokenIndex].Text + "'");
                     break;
+                // The names are looked up in sys through a derived table whose renamed columns
+                // cannot hide the outer query's columns that the argument names
                 case "DB_NAME":
                     Remplacer(f, () => f.Parameters.Count == 0
                         ? "'" + _session.Base.Replace("'", "''") + "'"
-                        : "(SELECT name FROM sys.databases WHERE database_id = (" + Rendre(f.Parameters[0]) + "))");
+                        : "(SELECT stand_in_nom FROM (SELECT name AS stand_in_nom, database_id AS stand_in_id FROM sys.databases) WHERE stand_in_id = (" + Rendre(f.Parameters[0]) + "))");
                     break;
                 case "OBJECT_NAME":
-                    Remplacer(f, () => "(SELECT name FROM sys.objects WHERE object_id = (" + Rendre(f.Parameters[0]) + "))");
+                    Remplacer(f, () => "(SELECT stand_in_nom FROM (SELECT name AS stand_in_nom, object_id AS stand_in_id FROM sys.objects) WHERE stand_in_id = (" + Rendre(f.Parameters[0]) + "))");
                     break;
                 case "OBJECT_ID":
                     var litteral = f.Parameters.Count == 1 ? f.Parameters[0] as StringLiteral : null;
