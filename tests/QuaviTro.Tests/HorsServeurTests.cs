@@ -52,14 +52,31 @@ namespace QuaviTro.Tests
             Assert.Equal("data source=B;Initial Catalog=Repo;UID = u; password = p;Application Name=Kankuru", K_Configuration.ConnectionString());
         }
 
-        [Fact]
-        public void OldConfigFile_IsMigratedIntoTheRegistry()
+        /// <summary>
+        /// Runs the test in a new empty current directory, where the library reads and writes its
+        /// relative files.
+        /// </summary>
+        private static void DansUnDossierVide(Action test)
         {
             string ancien = Environment.CurrentDirectory;
             string dossier = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             try
             {
                 Environment.CurrentDirectory = dossier;
+                test();
+            }
+            finally
+            {
+                Environment.CurrentDirectory = ancien;
+                Directory.Delete(dossier, true);
+            }
+        }
+
+        [Fact]
+        public void OldConfigFile_IsMigratedIntoTheRegistry()
+        {
+            DansUnDossierVide(() =>
+            {
                 Assert.False(K_Configuration.IsConfigFileExist(out _));
 
                 File.WriteAllText("config.xml", "<?xml version=\"1.0\"?><config><server instance=\"OLD\\I\" catalog=\"Cat\" authmode=\"1\" uid=\"\" psw=\"\" /></config>");
@@ -71,12 +88,7 @@ namespace QuaviTro.Tests
                 Assert.Equal(string.Empty, message);
                 K_Configuration.ViderCache();
                 Assert.Equal("data source=OLD\\I;Initial Catalog=Cat;integrated security = SSPI;Application Name=Kankuru", K_Configuration.ConnectionString());
-            }
-            finally
-            {
-                Environment.CurrentDirectory = ancien;
-                Directory.Delete(dossier, true);
-            }
+            });
         }
 
         [Fact]
@@ -168,23 +180,15 @@ namespace QuaviTro.Tests
         [Fact]
         public void LogErreur_AppendsToItsFile()
         {
-            string ancien = Environment.CurrentDirectory;
-            string dossier = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-            try
+            DansUnDossierVide(() =>
             {
-                Environment.CurrentDirectory = dossier;
                 ToolBox.LogErreur(new Exception("premier", new Exception("interne")));
                 ToolBox.LogErreur(new Exception("second"));
                 string texte = File.ReadAllText("Kankuru.log");
                 Assert.Contains(" : premier", texte);
                 Assert.Contains("interne", texte);
                 Assert.True(texte.IndexOf("premier") < texte.IndexOf(" : second"));
-            }
-            finally
-            {
-                Environment.CurrentDirectory = ancien;
-                Directory.Delete(dossier, true);
-            }
+            });
         }
 
         [Fact]
