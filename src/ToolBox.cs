@@ -120,6 +120,10 @@ namespace QuaviTro
         /// </summary>
         public static void BulkInsertServer(string _groupe, string _couleur, string _serveur, string _serveurDescription, string _ipName, string _instance, string _instanceDescription, int _port, int _authMode, string _login, string _password)
         {
+            // A null SqlParameter value counts as not supplied, so the names go in as empty strings
+            _serveur = _serveur ?? string.Empty;
+            _instance = _instance ?? string.Empty;
+
             K_Sql _mySql = new K_Sql();
             _mySql.OuvreConnection();
             try
@@ -137,17 +141,17 @@ namespace QuaviTro
                 }
 
                 // Serveur
-                int _serveurId = _mySql.K_Serveur_Get_Id(_serveur ?? string.Empty);
+                int _serveurId = _mySql.K_Serveur_Get_Id(_serveur);
                 if (_serveurId == 0)
                 {
-                    _mySql.K_Serveur_Creer(_serveur ?? string.Empty, _serveurDescription ?? string.Empty, _ipName ?? string.Empty, _groupeId.ToString());
-                    _serveurId = _mySql.K_Serveur_Get_Id(_serveur ?? string.Empty);
+                    _mySql.K_Serveur_Creer(_serveur, _serveurDescription ?? string.Empty, _ipName ?? string.Empty, _groupeId.ToString());
+                    _serveurId = _mySql.K_Serveur_Get_Id(_serveur);
                 }
 
                 // Instance
                 if (_mySql.K_Instance_ExisteDeja(_instance, _serveurId, 0) == 0)
                 {
-                    _mySql.K_Instance_Creer(_instance ?? string.Empty, _instanceDescription ?? string.Empty, _port.ToString(), _authMode, _login ?? string.Empty, _password ?? string.Empty, _serveurId);
+                    _mySql.K_Instance_Creer(_instance, _instanceDescription ?? string.Empty, _port.ToString(), _authMode, _login ?? string.Empty, _password ?? string.Empty, _serveurId);
                 }
             }
             finally
