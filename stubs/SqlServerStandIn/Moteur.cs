@@ -101,8 +101,7 @@ namespace SqlServerStandIn
             {
                 var si = (IfStatement)instruction;
                 // From the token after IF: ScriptDom starts an EXISTS predicate at its subquery
-                _utilisees = new HashSet<string>();
-                if (Convert.ToInt64(Scalaire("CASE WHEN " + Rendre(si.FirstTokenIndex + 1, si.Predicate.LastTokenIndex) + " THEN 1 ELSE 0 END")) == 1)
+                if (Convert.ToInt64(Scalaire("CASE WHEN " + Texte(si.FirstTokenIndex + 1, si.Predicate.LastTokenIndex) + " THEN 1 ELSE 0 END")) == 1)
                     Instruction(si.ThenStatement);
                 else if (si.ElseStatement != null)
                     Instruction(si.ElseStatement);
@@ -319,8 +318,13 @@ namespace SqlServerStandIn
         /// </summary>
         private string Texte(TSqlFragment f)
         {
+            return Texte(f.FirstTokenIndex, f.LastTokenIndex);
+        }
+
+        private string Texte(int debut, int fin)
+        {
             _utilisees = new HashSet<string>();
-            return Rendre(f);
+            return Rendre(debut, fin);
         }
 
         private string Rendre(TSqlFragment f)
