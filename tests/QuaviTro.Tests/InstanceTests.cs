@@ -22,7 +22,7 @@ namespace QuaviTro.Tests
             _instance = StandIn.Instance("SRV-MON-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         }
 
-        private static string Guid8() { return Guid.NewGuid().ToString(); }
+        private static string NouveauGuid() { return Guid.NewGuid().ToString(); }
 
         [Fact]
         public void HealthFigures_PageLifeExpectancyLastRestartAndClockOffset()
@@ -41,7 +41,7 @@ namespace QuaviTro.Tests
         [Fact]
         public void AgentJobs_FailedRunsOfADay_RunsBetweenTwoDates_AndCategories()
         {
-            string job = Guid8(), autre = Guid8();
+            string job = NouveauGuid(), autre = NouveauGuid();
             StandIn.Sql("insert into msdb.dbo.syscategories(category_id, name) values (@c, 'Maintenance');" +
                 " insert into msdb.dbo.sysjobs(job_id, name, enabled, category_id) values (@j, 'Backup', 1, @c), (@a, 'Other', 1, @c);" +
                 " insert into msdb.dbo.sysjobsteps(job_id, step_id, step_name) values (@j, 1, 'full'), (@a, 1, 'step');" +
@@ -94,7 +94,7 @@ namespace QuaviTro.Tests
         [Fact]
         public void AvailabilityGroup_DashboardReadsStatesNamesAndChanges()
         {
-            string groupe = Guid8(), primaire = Guid8(), secondaire = Guid8(), db = Guid8();
+            string groupe = NouveauGuid(), primaire = NouveauGuid(), secondaire = NouveauGuid(), db = NouveauGuid();
             var p = new[] { new SqlParameter("g", groupe), new SqlParameter("p", primaire), new SqlParameter("s", secondaire), new SqlParameter("d", db), new SqlParameter("h", StandIn.Adresse) };
             StandIn.Sql("insert into sys.availability_groups(group_id, name) values (@g, 'AG1');" +
                 " insert into sys.dm_hadr_availability_group_states(group_id, primary_replica, synchronization_health_desc) values (@g, @h, 'HEALTHY');" +
@@ -157,7 +157,7 @@ namespace QuaviTro.Tests
         public void ReportServer_ListsItsReports()
         {
             StandIn.Sql("insert into Catalog(ItemID, Path, Name, Type) values (@a, '/Sales/Monthly', 'Monthly', 2), (@b, '/Sales', 'Sales', 1), (@c, '/Sales/Daily', 'Daily', 2)",
-                new SqlParameter("a", Guid8()), new SqlParameter("b", Guid8()), new SqlParameter("c", Guid8()));
+                new SqlParameter("a", NouveauGuid()), new SqlParameter("b", NouveauGuid()), new SqlParameter("c", NouveauGuid()));
             DataTable rapports = new K_SSRSDb(_instance, "ReportServer").GetListeRapport(out Exception ex);
             Assert.Null(ex);
             Assert.Equal(new[] { "/Sales/Daily", "/Sales/Monthly" }, rapports.Rows.Cast<DataRow>().Select(r => r["path"].ToString()));
