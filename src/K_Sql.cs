@@ -2544,10 +2544,10 @@ WHERE s.LastRunTime >= @DEBUT and s.LastRunTime < @FIN
                 {
                     v_select = @"
 select EL.TimeStart as LogDate
-, EL.UserName 
+, ISNULL(C.Name, EL.ReportID) as name
 , EL.Status as status
 , 'Not compatible with 2005' as reportaction
-, ISNULL(C.Name, EL.ReportID) as name
+, EL.UserName 
 FROM ExecutionLog EL (NOLOCK)
 	LEFT JOIN Catalog C (NOLOCK) ON EL.ReportID = C.ItemID
 WHERE EL.TimeStart >= @DEBUT and EL.TimeEnd < @FIN ";
