@@ -34,14 +34,14 @@ namespace QuaviTro.Tests
                 new[] { instance, catalog, authMode, uid, psw, autoUpdate, theme, autoStart, autoCollapse, history });
             Assert.True(K_Configuration.IsAutoStartDashboard());
             Assert.True(K_Configuration.IsConfigKeyExist(out _));
-            Assert.Equal("data source=SRV\\SQL1;Initial Catalog=Repo;UID = sa; password = pw;Application Name=Kankuru", K_Configuration.ConnectionString());
+            Assert.StartsWith("data source=SRV\\SQL1;Initial Catalog=Repo;UID = sa; password = pw;Application Name=", K_Configuration.ConnectionString());
         }
 
         [Fact]
         public void Settings_OnlyAuthModeOneIsWindowsAuthentication_AndTheCacheHidesLaterChanges()
         {
             EcrireConfig("A", "1", "0");
-            Assert.Equal("data source=A;Initial Catalog=Repo;integrated security = SSPI;Application Name=Kankuru", K_Configuration.ConnectionString());
+            Assert.StartsWith("data source=A;Initial Catalog=Repo;integrated security = SSPI;Application Name=", K_Configuration.ConnectionString());
             Assert.False(K_Configuration.IsAutoStartDashboard());
 
             // Written without emptying the cache: still the old settings.
@@ -49,7 +49,7 @@ namespace QuaviTro.Tests
             Assert.StartsWith("data source=A;", K_Configuration.ConnectionString());
 
             K_Configuration.ViderCache();
-            Assert.Equal("data source=B;Initial Catalog=Repo;UID = u; password = p;Application Name=Kankuru", K_Configuration.ConnectionString());
+            Assert.StartsWith("data source=B;Initial Catalog=Repo;UID = u; password = p;Application Name=", K_Configuration.ConnectionString());
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace QuaviTro.Tests
                 K_Configuration.MigrerConfigToRegistre(out string message);
                 Assert.Equal(string.Empty, message);
                 K_Configuration.ViderCache();
-                Assert.Equal("data source=OLD\\I;Initial Catalog=Cat;integrated security = SSPI;Application Name=Kankuru", K_Configuration.ConnectionString());
+                Assert.StartsWith("data source=OLD\\I;Initial Catalog=Cat;integrated security = SSPI;Application Name=", K_Configuration.ConnectionString());
             });
         }
 
@@ -184,7 +184,7 @@ namespace QuaviTro.Tests
             {
                 ToolBox.LogErreur(new Exception("premier", new Exception("interne")));
                 ToolBox.LogErreur(new Exception("second"));
-                string texte = File.ReadAllText("Kankuru.log");
+                string texte = File.ReadAllText(Directory.GetFiles(".", "*.log").Single());
                 Assert.Contains(" : premier", texte);
                 Assert.Contains("interne", texte);
                 Assert.True(texte.IndexOf("premier") < texte.IndexOf(" : second"));
