@@ -203,8 +203,13 @@ namespace QuaviTro
         {
             this.ListDatabase = new List<DashboardAlwaysOnLine>();
             K_AvailabilityGroupReplica _repPrimary = this.GetPrimaryReplica();
-            // With a failed query the empty table leaves ListDatabase empty, and _ex carries the
-            // error.
+            // Without a primary, or with a failed query, ListDatabase stays empty and _ex carries
+            // the error.
+            if (_repPrimary == null)
+            {
+                _ex = new Exception("No primary replica found for the availability group.");
+                return;
+            }
             DataTable _dt = _repPrimary.GetListeDB(out _ex);
             foreach (DataRow _dr in _dt.Rows)
             {
@@ -526,11 +531,14 @@ namespace QuaviTro
                 Exception _exx;
                 // This fallback asks a secondary for the current primary. It works only with
                 // exactly one non-primary entry: none yields null, and two or more make
-                // SingleOrDefault throw. The error from GetHardPrimary is dropped, and
-                // GetHardPrimary returns a replica object even when it finds nothing.
+                // SingleOrDefault throw. When GetHardPrimary fails or finds nothing, the result
+                // is null too, not its empty replica object.
                 K_AvailabilityGroupReplica _bid = this.ListReplica.Where(r => r.IsPrimary == false).SingleOrDefault();
                 if (_bid != null)
+                {
                     _result = _bid.GetHardPrimary(out _exx);
+                    if (_exx != null || !_result.IsPrimary) _result = null;
+                }
             }
 
             return _result;

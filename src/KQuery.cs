@@ -74,7 +74,8 @@ namespace QuaviTro
             error = string.Empty;
 
             // This is formatted first with default options, then re-parsed. If this first pass
-            // fails, its messages stay in error and parsing continues on the unchanged text.
+            // fails, parsing continues on the unchanged text, which fails again with the same
+            // messages.
             query = KQuery.ReformatQuery(query, new SqlScriptGeneratorOptions(), out error);
 
             TextReader tr = new StringReader(query);
@@ -84,6 +85,8 @@ namespace QuaviTro
             TSqlFragment fragment = parser.Parse(tr, out errors);
             if (errors.Any())
             {
+                // The first pass gave the same messages for the same text; they are listed once.
+                error = string.Empty;
                 foreach (var er in errors)
                 {
                     error += er.Message;

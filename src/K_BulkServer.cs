@@ -144,6 +144,7 @@ namespace QuaviTro
                 return false;
             }
 
+            sc1.Disconnect();
             return true;
         }
     }

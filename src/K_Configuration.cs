@@ -144,10 +144,11 @@ namespace QuaviTro
             {
                 _uid = obj.ToString();
             }
+            // The password stays encrypted in the cache, as in the registry.
             obj = cache["ConfigPsw"];
             if (obj != null)
             {
-                _psw = obj.ToString();
+                _psw = DechiffrerPsw(obj.ToString());
             }
 
             obj = cache["ConfigUpdateAuto"];
@@ -233,8 +234,8 @@ namespace QuaviTro
                         if (regqueryvalue != null)
                         {
                             // Exists.
-                            _psw = regqueryvalue.ToString();
-                            cache.Add(new CacheItem("ConfigPsw", _psw), new CacheItemPolicy());
+                            _psw = DechiffrerPsw(regqueryvalue.ToString());
+                            cache.Add(new CacheItem("ConfigPsw", regqueryvalue.ToString()), new CacheItemPolicy());
                         }
 
                         regqueryvalue = key.GetValue("UpdateAuto");
@@ -276,11 +277,28 @@ namespace QuaviTro
                             _theme = regqueryvalue.ToString();
                             cache.Add(new CacheItem("ConfigTheme", _theme), new CacheItemPolicy());
                         }
+                        key.Close();
                     }
                 }
                 catch (Exception)
                 {
                 }
+            }
+        }
+
+        /// <summary>
+        /// The password is kept encrypted, by the library's own cipher, in the registry and the
+        /// cache. A value saved before that is not in the encrypted form and is returned as it is.
+        /// </summary>
+        private static string DechiffrerPsw(string _valeur)
+        {
+            try
+            {
+                return KankuruCrypto.Decrypt(_valeur);
+            }
+            catch (Exception)
+            {
+                return _valeur;
             }
         }
 
@@ -303,25 +321,31 @@ namespace QuaviTro
             // The relative file name is resolved against the process's current directory, not the
             // executable's folder.
             XmlTextReader reader = new XmlTextReader("config.xml");
-            // The first node is consumed before the loop, so it is never tested as a server
-            // element.
-            reader.Read();
-            while (reader.Read())
+            try
             {
-                XmlNodeType nType = reader.NodeType;
-
-                if (nType == XmlNodeType.Element && reader.LocalName == "server")
+                // The first node is consumed before the loop, so it is never tested as a server
+                // element.
+                reader.Read();
+                while (reader.Read())
                 {
-                    // When several server elements exist, the last one wins. A missing attribute
-                    // yields null rather than the empty string set above.
-                    _instance = reader.GetAttribute("instance");
-                    _catalog = reader.GetAttribute("catalog");
-                    _authMode = reader.GetAttribute("authmode");
-                    _uid = reader.GetAttribute("uid");
-                    _psw = reader.GetAttribute("psw");
+                    XmlNodeType nType = reader.NodeType;
+
+                    if (nType == XmlNodeType.Element && reader.LocalName == "server")
+                    {
+                        // When several server elements exist, the last one wins. A missing attribute
+                        // yields null rather than the empty string set above.
+                        _instance = reader.GetAttribute("instance");
+                        _catalog = reader.GetAttribute("catalog");
+                        _authMode = reader.GetAttribute("authmode");
+                        _uid = reader.GetAttribute("uid");
+                        _psw = reader.GetAttribute("psw");
+                    }
                 }
             }
-            reader.Close();          
+            finally
+            {
+                reader.Close();
+            }
         }
 
         /// <summary>
@@ -349,6 +373,7 @@ namespace QuaviTro
                     {
                         _existe = true;
                     }
+                    key.Close();
                 }
             }
             catch (Exception exc)
@@ -366,10 +391,11 @@ namespace QuaviTro
         public static void MigrerConfigToRegistre(out string _message)
         {
             _message = string.Empty;
+            RegistryKey key = null;
             try
             {
                 //Je cree
-                RegistryKey key = Registry.CurrentUser.CreateSubKey("Software\\Kankuru");
+                key = Registry.CurrentUser.CreateSubKey("Software\\Kankuru");
                 
                 //je recupere
                 string _instance;
@@ -386,11 +412,15 @@ namespace QuaviTro
                 key.SetValue("catalog", _catalog);
                 key.SetValue("authmode", _authMode);
                 key.SetValue("uid", _uid);
-                key.SetValue("psw", _psw);
+                key.SetValue("psw", KankuruCrypto.Encrypt(_psw));
             }
             catch(Exception exc)
             {
                 _message = exc.Message;
+            }
+            finally
+            {
+                if (key != null) key.Close();
             }
         }
 
@@ -472,8 +502,8 @@ namespace QuaviTro
         /// <summary>
         /// The value names must match the ones GetRegistreConfig reads, including their casing
         /// ("authmode" but "UpdateAuto"). The cache is not touched here, so reads keep returning
-        /// the old values until ViderCache runs. A null argument makes SetValue throw, and nothing
-        /// catches it here.
+        /// the old values until ViderCache runs. A null argument makes SetValue (for the password,
+        /// its encryption) throw, and nothing catches it here.
         /// </summary>
         public static void ModifierRegistreConfig(string _instance, string _catalog, string _authmode, string _uid, string _psw, string _autoUpdate, string _theme, string _autoStartDashboard, string _autoCollapseDashboard, string _enableHistory)
         {
@@ -486,12 +516,14 @@ namespace QuaviTro
             key.SetValue("catalog", _catalog);
             key.SetValue("authmode", _authmode);
             key.SetValue("uid", _uid);
-            key.SetValue("psw", _psw);
+            // The password is stored encrypted, never as typed.
+            key.SetValue("psw", KankuruCrypto.Encrypt(_psw));
             key.SetValue("UpdateAuto", _autoUpdate);
             key.SetValue("Theme", _theme);
             key.SetValue("AutoStartDashboard", _autoStartDashboard);
             key.SetValue("AutoCollapseDashboard", _autoCollapseDashboard);
             key.SetValue("EnableHistory", _enableHistory);
+            key.Close();
         }
 
         /// <summary>
@@ -711,9 +743,9 @@ CREATE TABLE [dbo].[version](
 
             try
             {
-                // There is no existence check. If k_dashboard already exists, the exception is
-                // swallowed and the version row is not updated, because the insert below shares
-                // the try block.
+                // There is no existence check. If k_dashboard already exists, the version row is
+                // not updated, because the insert below shares the try block, and the error goes
+                // to the caller.
                 kankuruDb.ExecuteWithResults(@"CREATE TABLE [dbo].[k_dashboard](
 	[id] [int] NOT NULL,
 	[valeur] [int] NULL,
@@ -723,8 +755,10 @@ CREATE TABLE [dbo].[version](
 ))");
                 kankuruDb.ExecuteWithResults("delete version; insert into version(version) values ('0.0.5.0')");
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                conn.Disconnect();
+                throw exc;
             }
 
             conn.Disconnect();
@@ -770,6 +804,7 @@ ALTER TABLE dbo.k_serveur ADD
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -816,6 +851,7 @@ end
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -869,6 +905,7 @@ end
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -922,6 +959,7 @@ END");
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -968,6 +1006,7 @@ END");
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -1118,6 +1157,7 @@ END
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -1163,6 +1203,7 @@ END
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -1204,6 +1245,7 @@ END
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -1254,6 +1296,7 @@ END");
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 
@@ -1298,6 +1341,7 @@ END");
             }
             catch (Exception exc)
             {
+                conn.Disconnect();
                 throw exc;
             }
 

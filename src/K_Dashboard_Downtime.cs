@@ -15,9 +15,16 @@ namespace QuaviTro
             var list = new List<int>();
 
             var sql = new K_Sql();
-            sql.OuvreConnection();
-            var dt = sql.GetDowntime();
-            sql.FermeConnection();
+            DataTable dt;
+            try
+            {
+                sql.OuvreConnection();
+                dt = sql.GetDowntime();
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
 
             foreach(DataRow dr in dt.Rows)
             {
@@ -27,32 +34,49 @@ namespace QuaviTro
         }
         
         /// <summary>
-        /// Each call opens its own connection and closes it once the K_Sql call has returned.
+        /// Each call opens its own connection and closes it once the K_Sql call has returned or
+        /// failed.
         /// </summary>
         public static void SetDowntime(int instanceId, DateTime start, DateTime end)
         {
             var sql = new K_Sql();
-            sql.OuvreConnection();
-            sql.SetDowntime(instanceId, start, end);
-            sql.FermeConnection();
+            try
+            {
+                sql.OuvreConnection();
+                sql.SetDowntime(instanceId, start, end);
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
         }
 
         public static DataTable GetActiveDowntimeInfo()
         {
             var sql = new K_Sql();
-            sql.OuvreConnection();
-            var dt = sql.GetDowntimeActiveList();
-            sql.FermeConnection();
-            return dt;
+            try
+            {
+                sql.OuvreConnection();
+                return sql.GetDowntimeActiveList();
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
         }
 
         public static DataTable GetMostRecentDowntimeInfo()
         {
             var sql = new K_Sql();
-            sql.OuvreConnection();
-            var dt = sql.GetDowntimeTopRecentList();
-            sql.FermeConnection();
-            return dt;
+            try
+            {
+                sql.OuvreConnection();
+                return sql.GetDowntimeTopRecentList();
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
         }
     }
 }

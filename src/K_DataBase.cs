@@ -176,10 +176,16 @@ order by reserved desc";
 
 
             // maDb() sets myConnection, so the Deconnecter call below closes this query's
-            // connection. Only the first result set is returned.
-            DataSet ds = maDb().ExecuteWithResults(zeRequest);
-            myConnection.Deconnecter();
-            return ds.Tables[0];
+            // connection, even when the query fails. Only the first result set is returned.
+            Database db = maDb();
+            try
+            {
+                return db.ExecuteWithResults(zeRequest).Tables[0];
+            }
+            finally
+            {
+                myConnection.Deconnecter();
+            }
         }
 
         /// <summary>
@@ -228,12 +234,15 @@ order by reserved desc";
             try
             {
                 DataTable dt = KMO.KDatabase.GetDuplicatedIndex(maDb()); ;
-                myConnection.Deconnecter();
                 return dt;
             }
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (myConnection != null) myConnection.Deconnecter();
             }
         }
         #endregion
@@ -407,6 +416,7 @@ order by reserved desc";
 
             }
 
+            myConnection.Deconnecter();
             return sb.ToString();
         }
         #endregion
@@ -461,17 +471,23 @@ order by reserved desc";
             DataTable dt = new DataTable();
             dt.Columns.Add("name");
             dt.Columns.Add("checked");
-            foreach (Table table in db.Tables)
+            try
             {
-                if (!table.IsSystemObject)
+                foreach (Table table in db.Tables)
                 {
-                    DataRow dr = dt.NewRow();
-                    dr["name"] = table.Schema + "." + table.Name;
-                    dr["checked"] = true;
-                    dt.Rows.Add(dr);
+                    if (!table.IsSystemObject)
+                    {
+                        DataRow dr = dt.NewRow();
+                        dr["name"] = table.Schema + "." + table.Name;
+                        dr["checked"] = true;
+                        dt.Rows.Add(dr);
+                    }
                 }
             }
-            myConnection.Deconnecter();
+            finally
+            {
+                myConnection.Deconnecter();
+            }
             return dt;
         }
 
@@ -549,11 +565,14 @@ order by reserved desc";
                 {
                     rt.Add(new K_Shema(sch.Name));
                 }
-                myConnection.Deconnecter();
             }
             catch (Exception ex)
             {
                 string _message = ex.Message;
+            }
+            finally
+            {
+                if (myConnection != null) myConnection.Deconnecter();
             }
 
             return rt;
@@ -566,15 +585,21 @@ order by reserved desc";
 
         #region REPORTING
         /// <summary>
-        /// True only when dbo.GetDBVersion exists and runs without error. A failure is returned in
-        /// _ex.
+        /// True only when dbo.GetDBVersion exists and runs without error. A failure, or a database
+        /// not found, is returned in _ex. The one connection opened is closed at the end.
         /// </summary>
         public bool IsReportDbValid(out Exception _ex)
         {
             _ex = null;
             bool b = false;
             Database db = maDb();
-            foreach (StoredProcedure a in maDb().StoredProcedures)
+            if (db == null)
+            {
+                myConnection.Deconnecter();
+                _ex = new Exception("Database " + _nom + " not found.");
+                return b;
+            }
+            foreach (StoredProcedure a in db.StoredProcedures)
             {
                 if (a.Schema == "dbo" && a.Name == "GetDBVersion")
                 {
@@ -594,6 +619,7 @@ order by reserved desc";
                     }
                 }
             }
+            myConnection.Deconnecter();
             return b;
         }
         #endregion
@@ -634,6 +660,7 @@ order by reserved desc";
                 }
             }
 
+            myConnection.Deconnecter();
             return sb.ToString();
         }
         #endregion

@@ -73,8 +73,9 @@ namespace QuaviTro
 
                 monScript.FermeConnection();
 
-                // This instance is cached by reference. The empty policy sets no expiration. Add
-                // leaves an existing entry for the same key in place.
+                // This instance is cached by reference. The empty policy sets no expiration;
+                // MettreAJour and Supprimer remove the entry. Add leaves an existing entry for the
+                // same key in place.
                 cache.Add(new System.Runtime.Caching.CacheItem("Groupe-" + _id, this), new System.Runtime.Caching.CacheItemPolicy());
             }
             else
@@ -154,6 +155,9 @@ namespace QuaviTro
             monScript.K_Groupe_MettreAJour(_id, pNom, pCouleur);
 
             monScript.FermeConnection();
+
+            // The next load of this id reads the new name and colour.
+            System.Runtime.Caching.MemoryCache.Default.Remove("Groupe-" + _id);
         }
 
         public void Supprimer()
@@ -164,6 +168,8 @@ namespace QuaviTro
             monScript.K_Groupe_Supprimer(_id);
 
             monScript.FermeConnection();
+
+            System.Runtime.Caching.MemoryCache.Default.Remove("Groupe-" + _id);
         }
 
         /// <summary>
@@ -175,14 +181,12 @@ namespace QuaviTro
             _message = string.Empty;
             List<int> tServeurId = new List<int>();
 
+            K_Sql monScript = new K_Sql();
             try
             {
-                K_Sql monScript = new K_Sql();
                 monScript.OuvreConnection();
 
                 System.Data.DataTable tGroupe = monScript.GroupeListeDesServeurs(_id);
-
-                monScript.FermeConnection();
 
                 for (int i = 0; i < tGroupe.Rows.Count; i++)
                 {
@@ -194,6 +198,10 @@ namespace QuaviTro
             catch (Exception ex)
             {
                 _message = ex.Message;
+            }
+            finally
+            {
+                monScript.FermeConnection();
             }
 
             return tServeurId;

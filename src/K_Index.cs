@@ -105,7 +105,9 @@ namespace QuaviTro
                 .Indexes[_nom];
 
             // Script() returns the index's creation statements as a StringCollection.
-            return ToolBox.ConstructeurScript(ind.Script());
+            string script = ToolBox.ConstructeurScript(ind.Script());
+            maConnection.Deconnecter();
+            return script;
         }
         #endregion
     }

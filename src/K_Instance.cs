@@ -82,9 +82,10 @@ namespace QuaviTro
                 _id = sql.K_Instance_Get_Id(nom, serveur);
                 sql.FermeConnection();
 
-                // Whatever id K_Instance_Get_Id returns is cached. Add leaves an entry alone if
-                // the key was already added in the meantime.
-                cache.Add(new CacheItem("InstanceID-" + nom + "-" + serveur.ToString(), _id), new CacheItemPolicy());
+                // A found id is cached; 0 (not found) is not, so the name is looked up again once
+                // the instance exists. Add leaves an entry alone if the key was already added in
+                // the meantime.
+                if (_id != 0) cache.Add(new CacheItem("InstanceID-" + nom + "-" + serveur.ToString(), _id), new CacheItemPolicy());
             }
             else
                 _id = (int)object1;
@@ -127,9 +128,9 @@ namespace QuaviTro
                 }
                 sql.FermeConnection();
 
-                // The object itself goes into the cache with no expiration. Setters later called
-                // on it change what later loads of this id copy. GetDecallage also stores the
-                // clock offset on it.
+                // The object itself goes into the cache with no expiration; MettreAJour and
+                // Supprimer remove it. Setters later called on it change what later loads of this
+                // id copy. GetDecallage also stores the clock offset on it.
                 cache.Add(new CacheItem("InstanceFULL-" + _id.ToString(), this), new CacheItemPolicy());
             }
             else
@@ -303,8 +304,8 @@ namespace QuaviTro
 
             // "Default" marks the default instance, which has no name after the backslash. Port
             // 1433 is the standard SQL Server port and is left out; any other port follows a
-            // comma. For example, "srv", "1500", "INST" gives "srv,1500\INST". Ports are compared
-            // as strings, so "01433" counts as non-default.
+            // comma after the instance name. For example, "srv", "1500", "INST" gives
+            // "srv\INST,1500". Ports are compared as strings, so "01433" counts as non-default.
             if (_name == "Default")
             {
                 if (_ipPort == "1433")
@@ -317,7 +318,7 @@ namespace QuaviTro
                 if (_ipPort == "1433")
                     ServerInstance = _ipName + @"\" + _name;
                 else
-                    ServerInstance = _ipName + "," + _ipPort + @"\" + _name;
+                    ServerInstance = _ipName + @"\" + _name + "," + _ipPort;
             }
 
             return ServerInstance;
@@ -450,14 +451,13 @@ namespace QuaviTro
             bool isConnexion = false;
             _message = string.Empty;
 
+            K_Sql sql = new K_Sql();
             try
             {
-                K_Sql sql = new K_Sql();
                 sql.OuvreConnection(this, 4);
-                // isConnexion becomes true only after the test query and the close both succeed.
-                // Otherwise the exception text is returned in _message.
+                // isConnexion becomes true only after the test query succeeds. Otherwise the
+                // exception text is returned in _message. The connection is closed either way.
                 sql.k_TestConnection();
-                sql.FermeConnection();
                 isConnexion = true;
             }
             catch (Exception ex)
@@ -466,7 +466,7 @@ namespace QuaviTro
             }
             finally
             {
-
+                sql.FermeConnection();
             }
 
             // Retourner isConnexion
@@ -515,6 +515,7 @@ namespace QuaviTro
             DataTable maTable = new DataTable();
             _message = string.Empty;
             StringBuilder _requete = new StringBuilder();
+            K_Sql sql = new K_Sql();
 
             try
             {
@@ -530,7 +531,6 @@ namespace QuaviTro
                         _requete.Append("delete FROM @Errors where vchMessage like '" ); _requete.Append((_messageEnCours ?? string.Empty).Replace("'", "''")) ; _requete.Append("'"); _requete.Append(Environment.NewLine);
                     }
                 }
-                K_Sql sql = new K_Sql();
                 sql.OuvreConnection(this, 4);
 
                 // xp_readerrorlog with no arguments reads only the current log. The script loads
@@ -580,8 +580,6 @@ and log_date >= dateadd(SECOND, -" + dureeHistorique.Seconds.ToString() + ", dat
 
                 // Lancer la requête
                 maTable = sql.k_SqlLibre(maRequete);
-
-                sql.FermeConnection();
             }
             catch (Exception ex)
             {
@@ -589,7 +587,7 @@ and log_date >= dateadd(SECOND, -" + dureeHistorique.Seconds.ToString() + ", dat
             }
             finally
             {
-
+                sql.FermeConnection();
             }
 
             // Retourner la table
@@ -833,6 +831,7 @@ FROM
             // Variables
             DataTable maTable = new DataTable();
             _ex = null;
+            K_Sql sql = new K_Sql();
 
             try
             {
@@ -852,7 +851,6 @@ FROM
                             _isSPExecute = true;
                 }
 
-                K_Sql sql = new K_Sql();
                 sql.OuvreConnection(this, 4);
 
                 // Créer la requete
@@ -897,8 +895,6 @@ ORDER BY drive
 DROP TABLE #drives";
                 // Lancer la requête
                 maTable = sql.k_SqlLibre(maRequete);
-
-                sql.FermeConnection();
             }
             catch (Exception ex)
             {
@@ -906,7 +902,7 @@ DROP TABLE #drives";
             }
             finally
             {
-
+                sql.FermeConnection();
             }
 
             // Retourner la table
@@ -1064,6 +1060,10 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
 
             // Fermer la connection
             sql.FermeConnection();
+
+            // The next load by id or by the old name reads the new values.
+            MemoryCache.Default.Remove("InstanceFULL-" + _id.ToString());
+            MemoryCache.Default.Remove("InstanceID-" + _name + "-" + _k_serveur_id.ToString());
         }
 
         /// <summary>
@@ -1080,6 +1080,9 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
 
             // Fermer la connection
             sql.FermeConnection();
+
+            MemoryCache.Default.Remove("InstanceFULL-" + _id.ToString());
+            MemoryCache.Default.Remove("InstanceID-" + _name + "-" + _k_serveur_id.ToString());
         }
 
         /// <summary>
@@ -1127,10 +1130,10 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
             List<K_DataBase> _listeDB = new List<K_DataBase>();
             _ex = null;
 
+            // Ouvrir le serveur
+            SMOConnection cnn = new SMOConnection(this);
             try
             {
-                // Ouvrir le serveur
-                SMOConnection cnn = new SMOConnection(this);
                 MSSQLSMO.Server Serveur = new MSSQLSMO.Server(cnn.MaConnection);
                 // SetDefaultInitFields makes SMO fetch these properties in the enumeration query.
                 // Without it, reading each one below would cost a round-trip per database.
@@ -1169,9 +1172,6 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
 
                     _tokenDBTaille++;
                 }
-
-                // Déconnecter du serveur
-                cnn.Deconnecter();
             }
             catch (Exception ex)
             {
@@ -1180,7 +1180,8 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
             }
             finally
             {
-
+                // Déconnecter du serveur
+                cnn.Deconnecter();
             }
 
             // Retourner la liste
@@ -1396,8 +1397,7 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                     _job.IsEnabled = _m["jobenabled"].ToString();
 
                     // With jobWithoutHistory, rows are not filtered by date. Otherwise a run is
-                    // kept if it lies within the range, ends in it, or starts in it. A run that
-                    // starts before dateDebut and ends after dateFin passes none of these tests.
+                    // kept if it lies within the range, ends in it, starts in it, or spans it.
                     if (jobWithoutHistory)
                         maListe.Add(_job);
                     else
@@ -1407,6 +1407,8 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                         else if (_job.GetDateFin() >= dateDebut && _job.GetDateFin() <= dateFin)
                             maListe.Add(_job);
                         else if (_job.GetDateDebut() <= dateFin && _job.GetDateDebut() >= dateDebut)
+                            maListe.Add(_job);
+                        else if (_job.GetDateDebut() <= dateDebut && _job.GetDateFin() >= dateFin)
                             maListe.Add(_job);
                     }
                 }
@@ -1495,6 +1497,8 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                     else if (_job.GetDateFin() >= dateDebut && _job.GetDateFin() <= dateFin)
                         maListe.Add(_job);
                     else if (_job.GetDateDebut() <= dateFin && _job.GetDateDebut() >= dateDebut)
+                        maListe.Add(_job);
+                    else if (_job.GetDateDebut() <= dateDebut && _job.GetDateFin() >= dateFin)
                         maListe.Add(_job);
                 }
 
@@ -2242,7 +2246,7 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                 foreach (MSSQLSMO.Database _db in _service)
                 {
                     // Navication dans la réplication (erreur)
-                    monRetour = KMO.KDatabase.GetReplicationErrorLog(_db, DateTime.Now.AddHours(-24));
+                    monRetour.Merge(KMO.KDatabase.GetReplicationErrorLog(_db, DateTime.Now.AddHours(-24)));
                 }
             }
             catch (Exception ex)

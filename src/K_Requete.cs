@@ -119,10 +119,10 @@ namespace QuaviTro
 
         private string SupprimerCommentaires(string _script)
         {
-            _script.Replace(Environment.NewLine, "|||||");
-            _script.Replace("\\n", Environment.NewLine);
-            _script.Replace("\\r", Environment.NewLine);
-            _script.Replace("|||||", Environment.NewLine);
+            _script = _script.Replace(Environment.NewLine, "|||||");
+            _script = _script.Replace("\\n", Environment.NewLine);
+            _script = _script.Replace("\\r", Environment.NewLine);
+            _script = _script.Replace("|||||", Environment.NewLine);
             while (_script.IndexOf("/*") != -1)
             {
                 int indexDebut = _script.IndexOf("/*");

@@ -88,7 +88,9 @@ namespace QuaviTro
             // gives -1, so the whole name is used.
             StoredProcedure spToScript = srv.Databases[_dbName].StoredProcedures[_nom.Substring(_nom.LastIndexOf(".")+1), _schema];
 
-            return ToolBox.ConstructeurScript(spToScript.Script());
+            string script = ToolBox.ConstructeurScript(spToScript.Script());
+            smoConnec.Deconnecter();
+            return script;
         }
         
         #endregion

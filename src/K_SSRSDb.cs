@@ -127,18 +127,21 @@ namespace QuaviTro
         {
             _message = string.Empty;
 
+            K_Sql lSql = new K_Sql();
             try
             {
-                K_Sql lSql = new K_Sql();
                 lSql.OuvreConnection();
                 // GetFirstVersion opens and closes its own connection while this one is still
                 // open, so two connections are open for a short time.
                 lSql.SSRSDbCreer(_instanceId, _nomDB, GetFirstVersion());
-                lSql.FermeConnection();
             }
             catch (Exception ex)
             {
                 _message = ex.Message;
+            }
+            finally
+            {
+                lSql.FermeConnection();
             }
         }
 
@@ -173,9 +176,9 @@ namespace QuaviTro
             DataTable lTable = new DataTable();
             _message = string.Empty;
 
+            K_Sql lSql = new K_Sql();
             try
             {
-                K_Sql lSql = new K_Sql();
                 // Needs the constructor that takes a K_Instance. With the id-only constructors
                 // _instance is null, and what happens then depends on OuvreConnection.
                 lSql.OuvreConnection(_instance, _nomDB, (int)ConstanteSSRSConnectionType.readModel);
@@ -255,14 +258,16 @@ order by LogDate desc
                 }
 
                 // If anything fails, the empty table from the start is returned and the error text
-                // goes into _message. Because FermeConnection is skipped on failure, the
-                // connection may stay open.
+                // goes into _message. The connection is closed either way.
                 lTable = lSql.k_SqlLibre(line);
-                lSql.FermeConnection();
             }
             catch (Exception ex)
             {
                 _message = ex.Message;
+            }
+            finally
+            {
+                lSql.FermeConnection();
             }
 
             return lTable;
@@ -282,18 +287,21 @@ order by LogDate desc
 
             _ex = null;
 
+            K_Sql lSql = new K_Sql();
             try
             {
-                K_Sql lSql = new K_Sql();
                 lSql.OuvreConnection(_instance, _nomDB, (int)ConstanteSSRSConnectionType.readModel);
                 // Is2005 is called while this connection is open. On a cache miss it opens a
                 // second, default connection.
                 lTable = lSql.GetSSRSLog(dateDebut, dateFin, Is2005(), isNoError, out _ex);
-                lSql.FermeConnection();
             }
             catch (Exception ex)
             {
                 _ex = ex;
+            }
+            finally
+            {
+                lSql.FermeConnection();
             }
 
             return lTable;
@@ -309,16 +317,19 @@ order by LogDate desc
 
             _ex = null;
             
+            K_Sql lSql = new K_Sql();
             try
             {
-                K_Sql lSql = new K_Sql();
                 lSql.OuvreConnection(_instance, _nomDB, (int)ConstanteSSRSConnectionType.readModel);
                 lTable = lSql.GetSSRSListeRapport(out _ex);
-                lSql.FermeConnection();
             }
             catch (Exception ex)
             {
                 _ex = ex;
+            }
+            finally
+            {
+                lSql.FermeConnection();
             }
 
             return lTable;

@@ -7,7 +7,8 @@ namespace QuaviTro
 {
     /// <summary>
     /// Server record. The process-wide MemoryCache.Default holds name to id under "ServeurID-" and
-    /// id to a full instance under "ServeurFULL-". The default CacheItemPolicy sets no expiration.
+    /// id to a full instance under "ServeurFULL-". The default CacheItemPolicy sets no expiration;
+    /// MettreAJour and Supprimer remove this server's entries.
     /// </summary>
     public class K_Serveur
     {
@@ -25,7 +26,8 @@ namespace QuaviTro
             
         }
         /// <summary>
-        /// The id found for a name is cached first, then the details are loaded by id.
+        /// The id found for a name is cached first, then the details are loaded by id. A name not
+        /// found (id 0) is not cached, so it is looked up again once the server exists.
         /// </summary>
         public K_Serveur(string nom) 
         {
@@ -34,11 +36,17 @@ namespace QuaviTro
             if (ret == null)
             {
                 K_Sql sql = new K_Sql();
-                sql.OuvreConnection();
-                _id = sql.K_Serveur_Get_Id(nom);
-                sql.FermeConnection();
+                try
+                {
+                    sql.OuvreConnection();
+                    _id = sql.K_Serveur_Get_Id(nom);
+                }
+                finally
+                {
+                    sql.FermeConnection();
+                }
 
-                cache.Add(new CacheItem("ServeurID-" + nom, _id), new CacheItemPolicy());
+                if (_id != 0) cache.Add(new CacheItem("ServeurID-" + nom, _id), new CacheItemPolicy());
             }
             else
             {
@@ -55,20 +63,19 @@ namespace QuaviTro
         /// <summary>
         /// On a cache hit the fields are copied from the cached instance. On a miss they are read
         /// from the database and this very instance is cached, so later property changes on it are
-        /// seen by every later lookup of the same id. Any exception is caught and the fields keep
-        /// their values.
+        /// seen by every later lookup of the same id. A failed read throws to the caller and
+        /// caches nothing.
         /// </summary>
         public void ChargerConstructeur()
         {
-            try
+            ObjectCache cache = MemoryCache.Default;
+            QuaviTro.K_Serveur s = cache["ServeurFULL-" + _id.ToString()] as QuaviTro.K_Serveur;
+
+            if (s == null)
             {
-
-                ObjectCache cache = MemoryCache.Default;
-                QuaviTro.K_Serveur s = cache["ServeurFULL-" + _id.ToString()] as QuaviTro.K_Serveur;
-
-                if (s == null)
+                K_Sql bLL = new K_Sql();
+                try
                 {
-                    K_Sql bLL = new K_Sql();
                     bLL.OuvreConnection();
 
                     DataTable dt = bLL.K_Serveur_Constructeur(_id);
@@ -81,19 +88,21 @@ namespace QuaviTro
                         _ipName = dt.Rows[i]["ipname"].ToString();
                         _groupe = int.Parse(dt.Rows[i]["k_groupe_id"].ToString());
                     }
-                    bLL.FermeConnection();
-
-                    cache.Add(new CacheItem("ServeurFULL-" + _id.ToString(), this), new CacheItemPolicy());
                 }
-                else
+                finally
                 {
-                    _name = s.Name;
-                    _description = s.Description;
-                    _ipName = s.IpName;
-                    _groupe = s.Groupe;
+                    bLL.FermeConnection();
                 }
+
+                cache.Add(new CacheItem("ServeurFULL-" + _id.ToString(), this), new CacheItemPolicy());
             }
-            catch (Exception) { }
+            else
+            {
+                _name = s.Name;
+                _description = s.Description;
+                _ipName = s.IpName;
+                _groupe = s.Groupe;
+            }
         }
 
         #region Class Properties
@@ -144,12 +153,11 @@ namespace QuaviTro
 
             List<int> _listeRetour = new List<int>();
 
+            K_Sql sql = new K_Sql();
             try
             {
-                K_Sql sql = new K_Sql();
                 sql.OuvreConnection();
                 DataTable dt = sql.ListeDesInstance(_id);
-                sql.FermeConnection();
 
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -160,6 +168,10 @@ namespace QuaviTro
             {
                 _ex = ex;
             }
+            finally
+            {
+                sql.FermeConnection();
+            }
             return _listeRetour;
 
         }
@@ -167,31 +179,58 @@ namespace QuaviTro
         public void Creer(string pNom, string pDescription, string pIpName, string pGroupe)
         {
             K_Sql sql = new K_Sql();
-            sql.OuvreConnection();
-            sql.K_Serveur_Creer(pNom, pDescription, pIpName, pGroupe);
-            sql.FermeConnection();
+            try
+            {
+                sql.OuvreConnection();
+                sql.K_Serveur_Creer(pNom, pDescription, pIpName, pGroupe);
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
         }
 
         public void MettreAJour(string pNom, string pDescription, string pIpName, string pGroupe)
         {
             K_Sql sql = new K_Sql();
-            sql.OuvreConnection();
-            sql.K_Serveur_MettreAJour(_id, pNom, pDescription, pIpName, pGroupe);
-            sql.FermeConnection();
+            try
+            {
+                sql.OuvreConnection();
+                sql.K_Serveur_MettreAJour(_id, pNom, pDescription, pIpName, pGroupe);
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
+            // The next load by id or by the old name reads the new values; a later Supprimer on
+            // this object clears the new name.
+            MemoryCache.Default.Remove("ServeurFULL-" + _id.ToString());
+            MemoryCache.Default.Remove("ServeurID-" + _name);
+            _name = pNom;
         }
 
         public void Supprimer()
         {
             K_Sql sql = new K_Sql();
-            sql.OuvreConnection();
+            try
+            {
+                sql.OuvreConnection();
 
-            Exception _ex = null;
-            List<int> l = ListeDesInstance(out _ex);
-            // Each instance is deleted before the server row itself.
-            foreach (int i in l){ K_Instance inst = new K_Instance(i); inst.Supprimer(); }
+                Exception _ex = null;
+                List<int> l = ListeDesInstance(out _ex);
+                // Without the list of its instances the server is not deleted, so none is orphaned.
+                if (_ex != null) throw _ex;
+                // Each instance is deleted before the server row itself.
+                foreach (int i in l){ K_Instance inst = new K_Instance(i); inst.Supprimer(); }
 
-            sql.K_Serveur_Supprimer(_id);
-            sql.FermeConnection();
+                sql.K_Serveur_Supprimer(_id);
+            }
+            finally
+            {
+                sql.FermeConnection();
+            }
+            MemoryCache.Default.Remove("ServeurFULL-" + _id.ToString());
+            MemoryCache.Default.Remove("ServeurID-" + _name);
         }
 
         /// <summary>

@@ -136,25 +136,20 @@ namespace QuaviTro
         }
 
         /// <summary>
-        /// Errors are swallowed and an empty table is returned. A null group is read as 0 through
-        /// coalesce.
+        /// Errors reach the caller, as in the other constructor queries. A null group is read as 0
+        /// through coalesce.
         /// </summary>
         public DataTable K_Serveur_Constructeur(int serveurId)
         {
             DataTable tbl = new DataTable();
-            try
-            {
-                string v_select = "SELECT id, name, description, ipname, coalesce(k_groupe_id, 0) as k_groupe_id FROM k_serveur(nolock) where id = @serveurid";
+            string v_select = "SELECT id, name, description, ipname, coalesce(k_groupe_id, 0) as k_groupe_id FROM k_serveur(nolock) where id = @serveurid";
 
-                SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
-                v_sqlCommand.SelectCommand.Parameters.Add(new SqlParameter("@serveurid", serveurId));
+            SqlDataAdapter v_sqlCommand = new SqlDataAdapter(v_select, _maConn);
+            v_sqlCommand.SelectCommand.Parameters.Add(new SqlParameter("@serveurid", serveurId));
 
-                v_sqlCommand.Fill(tbl);
-                v_sqlCommand.Dispose();
+            v_sqlCommand.Fill(tbl);
+            v_sqlCommand.Dispose();
 
-            }
-            catch (Exception)
-            { }
             return tbl;
         }
 
@@ -410,9 +405,10 @@ namespace QuaviTro
             v_sqlCommandInsert.Dispose();
 
             // instanceId is an int, so the concatenated text is only digits. History rows are
-            // skipped when sqljobs_history already holds the same jobid for the same sqljobs_id,
-            // so a repeated refresh does not duplicate them.
-            string v_insertSQLJobHistory = "INSERT INTO [sqljobs_history]([sqljobs_id],[instanceid],[sqlmessageid],[message],[stepid],[stepname],[sqlseverity],[jobid],[jobname],[runstatus],[rundate],[runduration],[operatoremailed],[operatornetsent],[operatorpaged],[retriesattempted],[server],[updatedate])select s.id,th.instanceid,th.sqlmessageid,th.[message],th.stepid,th.stepname,th.sqlseverity,th.jobid,th.jobname,th.runstatus,th.rundate,th.runduration,th.operatoremailed,th.operatornetsent,th.operatorpaged,th.retriesattempted,th.[server],th.updatedate from #sqljobs_history th left join sqljobs s on s.k_instances_id = " + instanceId.ToString() + " and th.jobid = s.jobid left join sqljobs_history h on th.jobid = h.jobid and s.id = h.sqljobs_id where h.jobid is null";
+            // skipped when sqljobs_history already holds the same run (jobid, step and run date)
+            // for the same sqljobs_id, so a repeated refresh does not duplicate them while a job's
+            // new runs are still added.
+            string v_insertSQLJobHistory = "INSERT INTO [sqljobs_history]([sqljobs_id],[instanceid],[sqlmessageid],[message],[stepid],[stepname],[sqlseverity],[jobid],[jobname],[runstatus],[rundate],[runduration],[operatoremailed],[operatornetsent],[operatorpaged],[retriesattempted],[server],[updatedate])select s.id,th.instanceid,th.sqlmessageid,th.[message],th.stepid,th.stepname,th.sqlseverity,th.jobid,th.jobname,th.runstatus,th.rundate,th.runduration,th.operatoremailed,th.operatornetsent,th.operatorpaged,th.retriesattempted,th.[server],th.updatedate from #sqljobs_history th left join sqljobs s on s.k_instances_id = " + instanceId.ToString() + " and th.jobid = s.jobid left join sqljobs_history h on th.jobid = h.jobid and s.id = h.sqljobs_id and th.stepid = h.stepid and th.rundate = h.rundate where h.jobid is null";
 
             SqlCommand v_sqlCommandInsertH = new SqlCommand(v_insertSQLJobHistory, _maConn);
             v_sqlCommandInsertH.ExecuteNonQuery();
@@ -1012,12 +1008,13 @@ drop table #temp";
         /// </summary>
         public DataSet k_SqlLibrePlan(string _requete)
         {
+            SqlTransaction trans = null;
             try
             {                
                 // BeginTransaction fails if _maConn already has a pending transaction. If Fill
-                // throws, the rollback line is not reached and the transaction stays open on the
-                // connection.
-                SqlTransaction trans = _maConn.BeginTransaction("plan");
+                // throws, the transaction is rolled back before the error goes on, unless the
+                // server has already ended it.
+                trans = _maConn.BeginTransaction("plan");
                 SqlCommand v_sqlCommand = new SqlCommand(_requete, _maConn, trans);
                 SqlDataAdapter v_sqlAdapter = new SqlDataAdapter(v_sqlCommand);
                 DataSet ds = new DataSet();
@@ -1028,6 +1025,7 @@ drop table #temp";
             }
             catch (Exception)
             {
+                if (trans != null && trans.Connection != null) trans.Rollback("plan");
                 throw;
             }  
         }
@@ -2315,7 +2313,8 @@ from msdb.dbo.sysjobs j
                 }
             }
 
-            v_request += " where j.category_id in (" + v_categories + ") and ";
+            // With no category the list holds null, which matches no job.
+            v_request += " where j.category_id in (" + (v_categories.Length > 0 ? v_categories : "null") + ") and ";
 
             // The opening parenthesis pairs with the one closed after "or run_date is null". Both
             // have to be added or skipped together, or the OR would escape the AND on category.
@@ -2818,7 +2817,8 @@ where id = @id
             SqlCommand v_sqlCommand = new SqlCommand(v_request, _maConn);
             v_sqlCommand.Parameters.Add(new SqlParameter("updatedby", _updatedBy));
             v_sqlCommand.Parameters.Add(new SqlParameter("datedebut", _dateDebut));
-            v_sqlCommand.Parameters.Add(new SqlParameter("datefin", _dateFin));
+            // DateTime.MinValue stands for an event with no end, stored as null.
+            v_sqlCommand.Parameters.Add(new SqlParameter("datefin", _dateFin == DateTime.MinValue ? (object)DBNull.Value : _dateFin));
             v_sqlCommand.Parameters.Add(new SqlParameter("isduration", _isDuration));
             v_sqlCommand.Parameters.Add(new SqlParameter("titre", _titre));
             v_sqlCommand.Parameters.Add(new SqlParameter("description", _description));

@@ -203,6 +203,7 @@ namespace QuaviTro
                             valeur = newValue;
                         }
                     }
+                    rKey.Close();
                 }
             }
             catch (System.Exception) {}
@@ -234,6 +235,7 @@ namespace QuaviTro
                             valeur = lValeur.ToString();
                         }
                     }
+                    rKey.Close();
                 }
             }
             catch (System.Exception) {}
@@ -346,6 +348,7 @@ namespace QuaviTro
                         rKey.SetValue("cu2005Link", monLink);
                         break;
                 }
+                rKey.Close();
             }
         }
     }

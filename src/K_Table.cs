@@ -99,7 +99,9 @@ namespace QuaviTro
             // table "Clients" in schema "dbo". A name with no dot makes Substring(0, -1) throw
             // ArgumentOutOfRangeException.
             Table maTable = smoserveur.Databases[_dbName].Tables[_nom.Substring(_nom.LastIndexOf(".") + 1), _nom.Substring(0, _nom.LastIndexOf("."))];
-            return ToolBox.ConstructeurScript(maTable.Script());
+            String script = ToolBox.ConstructeurScript(maTable.Script());
+            ConnectionSMO.Deconnecter();
+            return script;
         }
         
         /// <summary>
@@ -134,7 +136,9 @@ namespace QuaviTro
            scriptOptions.Triggers = true;
            scriptOptions.XmlIndexes = true;
 
-           return ToolBox.ConstructeurScript(maTable.Script(scriptOptions));
+           String script = ToolBox.ConstructeurScript(maTable.Script(scriptOptions));
+           ConnectionSMO.Deconnecter();
+           return script;
         }
         /// <summary>
         /// Same as Scripter, plus permissions and dependent objects.
@@ -170,7 +174,9 @@ namespace QuaviTro
             scriptOptions.WithDependencies = true;
             scriptOptions.XmlIndexes = true;
 
-            return ToolBox.ConstructeurScript(maTable.Script(scriptOptions));
+            String script = ToolBox.ConstructeurScript(maTable.Script(scriptOptions));
+            ConnectionSMO.Deconnecter();
+            return script;
         }
 
         public List<K_Colonne> GetListeColonnes()

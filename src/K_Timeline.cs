@@ -75,35 +75,41 @@ namespace QuaviTro
         private void ChargerConstructeur()
         {
             K_Sql _mySql = new K_Sql();
-            _mySql.OuvreConnection();
-            DataTable _myDT = _mySql.K_Timeline_Constructeur(_id);
-            // Each row overwrites every field, so if several rows come back the last one wins.
-            // With no rows the fields keep their defaults: 0, DateTime.MinValue and null strings.
-            for (int i = 0; i < _myDT.Rows.Count; i++)
+            try
             {
-                _instanceId = Int32.Parse(_myDT.Rows[i]["instanceid"].ToString());
-                _dateDebut = DateTime.Parse(_myDT.Rows[i]["datedebut"].ToString());
-                // A null datefin reads as an empty string and is replaced by the current time, so
-                // an open-ended event shows as ending now. Modifier sends that time back if the
-                // object is saved.
-                if (_myDT.Rows[i]["datefin"].ToString() != "")
+                _mySql.OuvreConnection();
+                DataTable _myDT = _mySql.K_Timeline_Constructeur(_id);
+                // Each row overwrites every field, so if several rows come back the last one wins.
+                // With no rows the fields keep their defaults: 0, DateTime.MinValue and null strings.
+                for (int i = 0; i < _myDT.Rows.Count; i++)
                 {
-                    _dateFin = DateTime.Parse(_myDT.Rows[i]["datefin"].ToString());
+                    _instanceId = Int32.Parse(_myDT.Rows[i]["instanceid"].ToString());
+                    _dateDebut = DateTime.Parse(_myDT.Rows[i]["datedebut"].ToString());
+                    // A null datefin reads as an empty string and leaves DateFin at
+                    // DateTime.MinValue, as GetTimeline does; Modifier sends that value back as
+                    // null, so the event stays open-ended.
+                    if (_myDT.Rows[i]["datefin"].ToString() != "")
+                    {
+                        _dateFin = DateTime.Parse(_myDT.Rows[i]["datefin"].ToString());
+                    }
+                    else
+                    {
+                        _dateFin = DateTime.MinValue;
+                    }
+                    // Boolean.Parse accepts only "True" or "False" in any case, which is what a bit
+                    // value prints as. A null isduration throws FormatException.
+                    _isDuration = Boolean.Parse(_myDT.Rows[i]["isduration"].ToString());
+                    _titre = _myDT.Rows[i]["titre"].ToString();
+                    _description = _myDT.Rows[i]["description"].ToString();
+                    _eventType = Int32.Parse(_myDT.Rows[i]["eventtype"].ToString());
+                    _createdBy = _myDT.Rows[i]["createdby"].ToString();
+                    _updatedBy = _myDT.Rows[i]["updatedby"].ToString();
                 }
-                else
-                {
-                    _dateFin = DateTime.Now;
-                }
-                // Boolean.Parse accepts only "True" or "False" in any case, which is what a bit
-                // value prints as. A null isduration throws FormatException.
-                _isDuration = Boolean.Parse(_myDT.Rows[i]["isduration"].ToString());
-                _titre = _myDT.Rows[i]["titre"].ToString();
-                _description = _myDT.Rows[i]["description"].ToString();
-                _eventType = Int32.Parse(_myDT.Rows[i]["eventtype"].ToString());
-                _createdBy = _myDT.Rows[i]["createdby"].ToString();
-                _updatedBy = _myDT.Rows[i]["updatedby"].ToString();
             }
-            _mySql.FermeConnection();
+            finally
+            {
+                _mySql.FermeConnection();
+            }
         }
         #endregion
         #region PROPRIETES PUBLIQUES

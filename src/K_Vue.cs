@@ -127,7 +127,9 @@ namespace QuaviTro
             View myDb = _mySmoInstance.Databases[_dbName].Views[_nom.Substring(_nom.LastIndexOf(".") + 1), _schema];
             // Script() returns one string per batch, and ConstructeurScript joins them into one
             // text.
-            return ToolBox.ConstructeurScript(myDb.Script());
+            string script = ToolBox.ConstructeurScript(myDb.Script());
+            _maConnect.Deconnecter();
+            return script;
         }
         #endregion
     }

@@ -47,7 +47,7 @@ namespace QuaviTro
         {
             _maConnection = new ServerConnection();
             // "Default" marks the default instance, so no instance name is appended. Port 1433 is
-            // left out. Example: IpName "srv01", port "1450", Name "INST" gives "srv01,1450\INST".
+            // left out. Example: IpName "srv01", port "1450", Name "INST" gives "srv01\INST,1450".
             if (_monInstance.Name == "Default") 
             {
                 // The port is compared as text, so "01433" or " 1433" does not count as 1433 and
@@ -69,7 +69,7 @@ namespace QuaviTro
                 }
                 else
                 {
-                    _maConnection.ServerInstance = _monInstance.IpName + "," + _monInstance.IpPort + @"\" + _monInstance.Name;
+                    _maConnection.ServerInstance = _monInstance.IpName + @"\" + _monInstance.Name + "," + _monInstance.IpPort;
                 }
             }
             // AuthMode 1 means Windows integrated login. Any other value uses SQL login with

@@ -24,14 +24,11 @@ namespace QuaviTro
         {
             _message = string.Empty;
             List<int> _maListe = new List<int>();
+            K_Sql _mySql = new K_Sql();
             try	
 	        {	        
-		        K_Sql _mySql = new K_Sql();
                 _mySql.OuvreConnection();
                 DataTable _myDT = _mySql.ListeDesGroupes();
-                // The DataTable is already filled, so the rows can be read after the connection is
-                // closed.
-                _mySql.FermeConnection();
                 for (int i = 0; i < _myDT.Rows.Count; i++)
                 {
                     _maListe.Add(Int32.Parse(_myDT.Rows[i]["id"].ToString()));
@@ -41,6 +38,10 @@ namespace QuaviTro
 	        {
                 _message = ex.Message;  
 	        }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
             
             return _maListe;
         }
@@ -50,12 +51,11 @@ namespace QuaviTro
         /// <returns></returns>
         public static DataTable ListeDesGroupesLibelle()
         {
+            K_Sql _mySql = new K_Sql();
             try
             {
-                K_Sql _mySql = new K_Sql();
                 _mySql.OuvreConnection();
                 DataTable _myDT = _mySql.ListeDesGroupesLibelle(); ;
-                _mySql.FermeConnection();
                 return _myDT;
             }
             catch (Exception)
@@ -63,6 +63,10 @@ namespace QuaviTro
                 // A failure gives a table with no columns, so callers that index by column name
                 // will throw.
                 return new DataTable();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
             }
             
         }
@@ -72,11 +76,19 @@ namespace QuaviTro
         /// <returns></returns>
         public static List<int> ListeDesServeur()
         {
-            // There is no try/catch here, so database or parse errors propagate to the caller.
+            // There is no catch here, so database or parse errors propagate to the caller; the
+            // connection is closed either way.
             K_Sql _mySql = new K_Sql();
-            _mySql.OuvreConnection();
-            DataTable _myDT = _mySql.ListeDesServeur();
-            _mySql.FermeConnection();
+            DataTable _myDT;
+            try
+            {
+                _mySql.OuvreConnection();
+                _myDT = _mySql.ListeDesServeur();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
             List<int> _maListe = new List<int>();
             for (int i = 0; i < _myDT.Rows.Count; i++)
             {
@@ -91,10 +103,17 @@ namespace QuaviTro
         public static List<int> ListeDesServeurTrieGroupe()
         {
             K_Sql _mySql = new K_Sql();
-            _mySql.OuvreConnection();
-            // The row order, and so the list order, comes from the query.
-            DataTable _myDT = _mySql.ListeDesServeurTrieGroupe();
-            _mySql.FermeConnection();
+            DataTable _myDT;
+            try
+            {
+                _mySql.OuvreConnection();
+                // The row order, and so the list order, comes from the query.
+                _myDT = _mySql.ListeDesServeurTrieGroupe();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
             List<int> _maListe = new List<int>();
             for (int i = 0; i < _myDT.Rows.Count; i++)
             {
@@ -109,10 +128,15 @@ namespace QuaviTro
         public static DataTable ListeDesServeurLibelle()
         {
             K_Sql _mySql = new K_Sql();
-            _mySql.OuvreConnection();
-            DataTable _myDT = _mySql.ListeDesServeurLibelle();
-            _mySql.FermeConnection();
-            return _myDT;
+            try
+            {
+                _mySql.OuvreConnection();
+                return _mySql.ListeDesServeurLibelle();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
         }
         /// <summary>
         /// Enregistre un serveur et son instance dans un groupe, en créant ce qui n'existe pas
@@ -181,20 +205,22 @@ namespace QuaviTro
         /// <returns></returns>
         public static Dictionary<int, DateTime> GetDashboardErrorDejaLu()
         {
-            K_Sql _mySql;
+            K_Sql _mySql = new K_Sql();
             DataTable _myDt;
             // Only the database step is guarded. A duplicate instanceid throws ArgumentException
             // from Add, and an unparsable date throws FormatException; both reach the caller.
             try
             {
-                _mySql = new K_Sql();
                 _mySql.OuvreConnection();
                 _myDt = _mySql.GetDashboardErrorDejaLu();
-                _mySql.FermeConnection();
             }
             catch (Exception)
             {
                 return new Dictionary<int, DateTime>();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
             }
             Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
             for (int i = 0; i < _myDt.Rows.Count; i++)
@@ -210,18 +236,20 @@ namespace QuaviTro
         /// <returns></returns>
         public static Dictionary<int, DateTime> GetDashboardJobDejaLu()
         {
-            K_Sql _mySql;
+            K_Sql _mySql = new K_Sql();
             DataTable _myDt;
             try
             {
-                _mySql = new K_Sql();
                 _mySql.OuvreConnection();
                 _myDt = _mySql.GetDashboardJobDejaLu();
-                _mySql.FermeConnection();
             }
             catch (Exception)
             {
                 return new Dictionary<int, DateTime>();
+            }
+            finally
+            {
+                _mySql.FermeConnection();
             }
             Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
             for (int i = 0; i < _myDt.Rows.Count; i++)
@@ -240,9 +268,9 @@ namespace QuaviTro
             Dictionary<int, DateTime> _maRetour = new Dictionary<int, DateTime>();
             // Here parsing is inside the try, so a duplicate instanceid or a bad date returns an
             // empty dictionary and drops the rows already added.
+            K_Sql _mySql = new K_Sql();
             try
             {
-                K_Sql _mySql = new K_Sql();
                 _mySql.OuvreConnection();
                 DataTable _myDt = _mySql.GetDashboardSSRSDejaLu();
                 _mySql.FermeConnection();
@@ -257,6 +285,10 @@ namespace QuaviTro
             {
                 return new Dictionary<int, DateTime>();
             }
+            finally
+            {
+                _mySql.FermeConnection();
+            }
             
             return _maRetour;
         }
@@ -268,10 +300,11 @@ namespace QuaviTro
         {
             // "Kankuru.log" is resolved against the process's current directory. FileMode.Append
             // creates the file if it does not exist.
+            Stream fs = null;
             try
             {
                 // on log dans un fichier
-                Stream fs = new FileStream("Kankuru.log", FileMode.Append);
+                fs = new FileStream("Kankuru.log", FileMode.Append);
                 StreamWriter m_streamWriter = new StreamWriter(fs);
                 m_streamWriter.WriteLine(System.DateTime.Now.ToString() + " : " + ex.Message);
                 if (ex.InnerException != null)
@@ -286,6 +319,11 @@ namespace QuaviTro
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                // A failed write still releases the file.
+                if (fs != null) fs.Dispose();
             }
             // This is a separate try, so a failure writing the file does not stop the event-log
             // entry. Neither block lets an exception leave LogErreur.

@@ -36,6 +36,8 @@ namespace QuaviTro.Tests
             K_Configuration.ViderCache();
             Assert.False(K_Configuration.TesterBaseKankuru(out message));
             Assert.NotEqual(string.Empty, message);
+            // A server that cannot be read is an error, not an empty server
+            Assert.ThrowsAny<Exception>(() => new K_Serveur(int.MaxValue));
         }
 
         [Fact]
@@ -52,7 +54,6 @@ namespace QuaviTro.Tests
             Assert.Contains("Production", ToolBox.ListeDesGroupesLibelle().Rows.Cast<DataRow>().Select(r => r["name"].ToString()));
 
             groupe.MettreAJour("Prod", "#FF00FF00");
-            K_Configuration.ViderCache();
             Assert.Equal("Prod", new K_Groupe(groupe.Id).Name);
 
             new K_Serveur().Creer("SRV-GRP", "", "h", groupe.Id.ToString());
@@ -60,8 +61,8 @@ namespace QuaviTro.Tests
             Assert.Equal(new List<int> { serveur }, groupe.ListeDesServeurs(out _));
 
             groupe.Supprimer();
-            K_Configuration.ViderCache();
             Assert.Null(new K_Groupe(groupe.Id).Name);
+            K_Configuration.ViderCache();
             Assert.Equal(0, new K_Serveur(serveur).Groupe);
             Assert.Contains(serveur, new K_Groupe(0).ListeDesServeurs(out _));
         }
@@ -71,6 +72,7 @@ namespace QuaviTro.Tests
         {
             new K_Groupe().Creer("AAA first", "#1");
             int groupe = new K_Groupe("AAA first").Id;
+            Assert.Equal(0, new K_Serveur("ZZ-SRV").Id);
             new K_Serveur().Creer("ZZ-SRV", "desc", "10.0.0.9", groupe.ToString());
             var serveur = new K_Serveur("ZZ-SRV");
             Assert.Equal(new object[] { "desc", "10.0.0.9", groupe }, new object[] { serveur.Description, serveur.IpName, serveur.Groupe });
@@ -85,11 +87,14 @@ namespace QuaviTro.Tests
             Assert.Single(serveur.ListeDesInstance(out _));
 
             serveur.MettreAJour("ZZ-SRV2", "d2", "10.0.0.10", "0");
-            K_Configuration.ViderCache();
             Assert.Equal("10.0.0.10", new K_Serveur(serveur.Id).IpName);
+            Assert.Equal(0, new K_Serveur("ZZ-SRV").Id);
+            Assert.Equal(serveur.Id, new K_Serveur("ZZ-SRV2").Id);
 
             serveur.Supprimer();
             Assert.DoesNotContain(serveur.Id, ToolBox.ListeDesServeur());
+            Assert.Null(new K_Serveur(serveur.Id).Name);
+            Assert.Equal(0, new K_Serveur("ZZ-SRV2").Id);
             Assert.Equal(0, StandIn.Sql("select count(*) from k_instances where k_serveur_id = @s", new SqlParameter("s", serveur.Id)).Rows[0][0]);
         }
 
@@ -103,14 +108,19 @@ namespace QuaviTro.Tests
             Assert.True(instance.ExisteDeja("Default", instance.K_serveur_id, 0));
             Assert.False(instance.ExisteDeja("Default", instance.K_serveur_id, instance.Id));
 
-            instance.MettreAJour("Default", "d", "1", 0, "sa", "pw", instance.K_serveur_id);
-            K_Configuration.ViderCache();
+            // A named instance on a given port is reached on that port
+            instance.MettreAJour("NAMED", "d", StandIn.Port.ToString(), 0, "sa", "pw", instance.K_serveur_id);
             var relue = new K_Instance(instance.Id);
+            Assert.Equal("127.0.0.1\\NAMED," + StandIn.Port, relue.ServerInstance());
+            Assert.True(relue.TesterConnexion(out message), message);
+            Assert.Equal(0, new K_Instance("Default", instance.K_serveur_id).Id);
+
+            relue.MettreAJour("Default", "d", "1", 0, "sa", "pw", instance.K_serveur_id);
+            relue = new K_Instance(instance.Id);
             Assert.Equal("127.0.0.1,1", relue.ServerInstance());
             Assert.False(relue.TesterConnexion(out message));
 
             relue.Supprimer();
-            K_Configuration.ViderCache();
             Assert.Null(new K_Instance(instance.Id).Name);
         }
 
@@ -263,12 +273,16 @@ namespace QuaviTro.Tests
             Assert.Equal(debut.AddHours(3), evenements[1].DateFin);
             Assert.Equal(new[] { "job" }, instance.GetTimeline(out ex, debut, debut.AddDays(1), false, true, true).Select(e => e.Titre));
 
+            // An event with no end keeps none when it is saved again
+            StandIn.Sql("update k_timeline set datefin = null where id = @i", new SqlParameter("i", evenements[0].Id));
             var point = new K_Timeline(evenements[0].Id);
             Assert.Equal("me", point.CreatedBy);
             point.Titre = "renamed";
             point.UpdatedBy = "you";
             point.Modifier(out ex);
+            Assert.Null(ex);
             Assert.Equal("renamed", new K_Timeline(point.Id).Titre);
+            Assert.Equal(DBNull.Value, StandIn.Sql("select datefin from k_timeline where id = @i", new SqlParameter("i", point.Id)).Rows[0][0]);
 
             point.Supprimer(point.Id.ToString(), out ex);
             Assert.Equal(new[] { "job" }, instance.GetTimeline(out ex, debut, debut.AddDays(1), true, true, true).Select(e => e.Titre));

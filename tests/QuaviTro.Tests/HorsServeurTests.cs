@@ -35,6 +35,15 @@ namespace QuaviTro.Tests
             Assert.True(K_Configuration.IsAutoStartDashboard());
             Assert.True(K_Configuration.IsConfigKeyExist(out _));
             Assert.StartsWith("data source=SRV\\SQL1;Initial Catalog=Repo;UID = sa; password = pw;Application Name=", K_Configuration.ConnectionString());
+
+            // The password is not kept as typed; one saved before that is still read as it is.
+            using (RegistryKey cle = Registry.CurrentUser.OpenSubKey("Software\\Kankuru", true))
+            {
+                Assert.NotEqual("pw", cle.GetValue("psw"));
+                cle.SetValue("psw", "ancien");
+            }
+            K_Configuration.ViderCache();
+            Assert.Contains("; password = ancien;", K_Configuration.ConnectionString());
         }
 
         [Fact]

@@ -105,6 +105,10 @@ namespace QuaviTro.Tests
 
             Assert.Contains(groupe, _instance.GetAvalabilityGroup(out Exception ex).Rows.Cast<DataRow>().Select(r => r["groupId"].ToString()));
 
+            // No replica at all: the databases cannot be listed, and that is said
+            new DashboardAlwaysOnLine { ListReplica = new List<K_AvailabilityGroupReplica>() }.SetListDatabase(out ex);
+            Assert.NotNull(ex);
+
             // Started from the secondary alone: the primary is asked of it
             var tableau = new DashboardAlwaysOnLine { ListReplica = new List<K_AvailabilityGroupReplica> { new K_AvailabilityGroupReplica { GroupId = groupe, Host = StandIn.Adresse, Login = "sa", Password = "pw" } } };
             Assert.Equal(StandIn.Adresse, tableau.GetPrimaryReplica().Host);
