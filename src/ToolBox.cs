@@ -273,7 +273,6 @@ namespace QuaviTro
             {
                 _mySql.OuvreConnection();
                 DataTable _myDt = _mySql.GetDashboardSSRSDejaLu();
-                _mySql.FermeConnection();
                 
                 for (int i = 0; i < _myDt.Rows.Count; i++)
                 {
