@@ -279,88 +279,81 @@ namespace QuaviTro
                     case 0: 
                         this.SetImageSomethingChanged(this.R1NamePrevious, _dr["replica_server_name"].ToString());
                         this.R1Name = _dr["replica_server_name"].ToString();
-                        string ee = _dr["operational_state_desc"].ToString();
-                        this.R1ToolTipEtat = ee;
+                        string _etatR1 = _dr["operational_state_desc"].ToString();
+                        this.R1ToolTipEtat = _etatR1;
                         // Only slot 1 gets an operational state icon. Slots 2 to 8 get a fixed
                         // tooltip and _imgInactif, and show synchronisation health instead.
-                        this.R1Etat = this.ImageEtat(ee);
+                        this.R1Etat = this.ImageEtat(_etatR1);
                         break;
 
                     case 1:
                         this.SetImageSomethingChanged(this.R2NamePrevious, _dr["replica_server_name"].ToString());
                         this.R2Name = _dr["replica_server_name"].ToString();
-                        string xx = _dr["operational_state_desc"].ToString();
                         this.R2ToolTipEtat = "This feature is not available...";
                         this.R2Etat = this._imgInactif;
-                        string ee1 = _dr["synchronization_health_desc"].ToString();
-                        this.R2ToolTipSynchro = ee1;
+                        string _synchroR2 = _dr["synchronization_health_desc"].ToString();
+                        this.R2ToolTipSynchro = _synchroR2;
                         // Mode text "1" picks the S arrow set; any other value, empty included,
                         // picks the A set.
-                        this.R2Synchro = this.ImageSync(ee1, _mode == "1" ? "S" : "A");
+                        this.R2Synchro = this.ImageSync(_synchroR2, _mode == "1" ? "S" : "A");
                         break;
 
                     case 2:
                         this.SetImageSomethingChanged(this.R3NamePrevious, _dr["replica_server_name"].ToString());
                         this.R3Name = _dr["replica_server_name"].ToString();
-                        string xx1 = _dr["operational_state_desc"].ToString();
                         this.R3ToolTipEtat = "This feature is not available...";
                         this.R3Etat = this._imgInactif;
-                        string ee2 = _dr["synchronization_health_desc"].ToString();
-                        this.R3ToolTipSynchro = ee2;
-                        this.R3Synchro = this.ImageSync(ee2, _mode == "1" ? "S" : "A");
+                        string _synchroR3 = _dr["synchronization_health_desc"].ToString();
+                        this.R3ToolTipSynchro = _synchroR3;
+                        this.R3Synchro = this.ImageSync(_synchroR3, _mode == "1" ? "S" : "A");
                         break;
 
                     case 3:
                         this.SetImageSomethingChanged(this.R4NamePrevious, _dr["replica_server_name"].ToString());
                         this.R4Name = _dr["replica_server_name"].ToString();
-                        string xx2 = _dr["operational_state_desc"].ToString();
                         this.R4ToolTipEtat = "This feature is not available...";
                         this.R4Etat = this._imgInactif;
-                        string ee3 = _dr["synchronization_health_desc"].ToString();
-                        this.R4ToolTipSynchro = ee3;
-                        this.R4Synchro = this.ImageSync(ee3, _mode == "1" ? "S" : "A");
+                        string _synchroR4 = _dr["synchronization_health_desc"].ToString();
+                        this.R4ToolTipSynchro = _synchroR4;
+                        this.R4Synchro = this.ImageSync(_synchroR4, _mode == "1" ? "S" : "A");
                         break;
 
                     case 4:
                         this.SetImageSomethingChanged(this.R5NamePrevious, _dr["replica_server_name"].ToString());
                         this.R5Name = _dr["replica_server_name"].ToString();
-                        string xx3 = _dr["operational_state_desc"].ToString();
                         this.R5ToolTipEtat = "This feature is not available...";
                         this.R5Etat = this._imgInactif;
-                        string ee4 = _dr["synchronization_health_desc"].ToString();
-                        this.R5ToolTipSynchro = ee4;
-                        this.R5Synchro = this.ImageSync(ee4, _mode == "1" ? "S" : "A");
+                        string _synchroR5 = _dr["synchronization_health_desc"].ToString();
+                        this.R5ToolTipSynchro = _synchroR5;
+                        this.R5Synchro = this.ImageSync(_synchroR5, _mode == "1" ? "S" : "A");
                         break;
 
                     case 5:
                         this.SetImageSomethingChanged(this.R6NamePrevious, _dr["replica_server_name"].ToString());
                         this.R6Name = _dr["replica_server_name"].ToString();
-                        string xx4 = _dr["operational_state_desc"].ToString();
                         this.R6ToolTipEtat = "This feature is not available...";
                         this.R6Etat = this._imgInactif;
-                        string ee5 = _dr["synchronization_health_desc"].ToString();
-                        this.R6ToolTipSynchro = ee5;
-                        this.R6Synchro = this.ImageSync(ee5, _mode == "1" ? "S" : "A");
+                        string _synchroR6 = _dr["synchronization_health_desc"].ToString();
+                        this.R6ToolTipSynchro = _synchroR6;
+                        this.R6Synchro = this.ImageSync(_synchroR6, _mode == "1" ? "S" : "A");
                         break;
                     case 6:
                         this.SetImageSomethingChanged(this.R7NamePrevious, _dr["replica_server_name"].ToString());
                         this.R7Name = _dr["replica_server_name"].ToString();
-                        string xx5 = _dr["operational_state_desc"].ToString();
                         this.R7ToolTipEtat = "This feature is not available...";
                         this.R7Etat = this._imgInactif;
-                        string ee6 = _dr["synchronization_health_desc"].ToString();
-                        this.R7ToolTipSynchro = ee6;
-                        this.R7Synchro = this.ImageSync(ee6, _mode == "1" ? "S" : "A");
+                        string _synchroR7 = _dr["synchronization_health_desc"].ToString();
+                        this.R7ToolTipSynchro = _synchroR7;
+                        this.R7Synchro = this.ImageSync(_synchroR7, _mode == "1" ? "S" : "A");
                         break;
                     case 7:
                         this.SetImageSomethingChanged(this.R8NamePrevious, _dr["replica_server_name"].ToString());
                         this.R8Name = _dr["replica_server_name"].ToString();
-                        string xx6 = _dr["operational_state_desc"].ToString();
                         this.R8ToolTipEtat = "This feature is not available...";
                         this.R8Etat = this._imgInactif;
-                        string ee7 = _dr["synchronization_health_desc"].ToString();
-                        this.R8ToolTipSynchro = ee7;
-                        this.R8Synchro = this.ImageSync(ee7, _mode == "1" ? "S" : "A");
+                        string _synchroR8 = _dr["synchronization_health_desc"].ToString();
+                        this.R8ToolTipSynchro = _synchroR8;
+                        this.R8Synchro = this.ImageSync(_synchroR8, _mode == "1" ? "S" : "A");
                         break;
                     default:
                         break;
@@ -533,10 +526,10 @@ namespace QuaviTro
                 // exactly one non-primary entry: none yields null, and two or more make
                 // SingleOrDefault throw. When GetHardPrimary fails or finds nothing, the result
                 // is null too, not its empty replica object.
-                K_AvailabilityGroupReplica _bid = this.ListReplica.Where(r => r.IsPrimary == false).SingleOrDefault();
-                if (_bid != null)
+                K_AvailabilityGroupReplica _secondaire = this.ListReplica.Where(r => r.IsPrimary == false).SingleOrDefault();
+                if (_secondaire != null)
                 {
-                    _result = _bid.GetHardPrimary(out _exx);
+                    _result = _secondaire.GetHardPrimary(out _exx);
                     if (_exx != null || !_result.IsPrimary) _result = null;
                 }
             }
@@ -572,7 +565,7 @@ namespace QuaviTro
             }
 
             int _i = 0;
-            string _i_old = string.Empty;
+            string _dbIdPrecedent = string.Empty;
             DashboardAlwaysOnLine _DBAL = new DashboardAlwaysOnLine();
             for (int _row = 0; _row < _dataTable.Rows.Count; _i++,_row++)
             {
@@ -581,10 +574,10 @@ namespace QuaviTro
                 // the query must return each database's rows together. A database id that comes
                 // back after another one starts a second entry. Example: ids 5, 5, 7 give two
                 // entries, the first with R1 and R2 filled, the second with R1 only.
-                if (_i_old != _dr["group_database_id"].ToString())
+                if (_dbIdPrecedent != _dr["group_database_id"].ToString())
                 {
                     // Create
-                    _i_old = _dr["group_database_id"].ToString();
+                    _dbIdPrecedent = _dr["group_database_id"].ToString();
                     // New entries keep Type at its default 0, so they take the database icon and
                     // the background tint, as Type 2 rows do.
                     _DBAL = new DashboardAlwaysOnLine();
@@ -603,63 +596,63 @@ namespace QuaviTro
                     case 0:
                         _DBAL.SetImageSomethingChanged(this.R1NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R1Name = _dr["replica_server_name"].ToString();
-                        string ee = _dr["database_state_desc"].ToString();
-                        _DBAL.R1ToolTipEtat = ee;
-                        _DBAL.R1Etat = this.ImageEtat(ee);
+                        string _etatR1 = _dr["database_state_desc"].ToString();
+                        _DBAL.R1ToolTipEtat = _etatR1;
+                        _DBAL.R1Etat = this.ImageEtat(_etatR1);
                         break;
 
                     case 1:
                         _DBAL.SetImageSomethingChanged(this.R2NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R2Name = _dr["replica_server_name"].ToString();
-                        string ee1 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R2ToolTipSynchro = ee1;
-                        _DBAL.R2Synchro = this.ImageSyncDatabase(ee1, _mode == "1" ? "S" : "A");
+                        string _synchroR2 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R2ToolTipSynchro = _synchroR2;
+                        _DBAL.R2Synchro = this.ImageSyncDatabase(_synchroR2, _mode == "1" ? "S" : "A");
                         break;
 
                     case 2:
                         _DBAL.SetImageSomethingChanged(this.R3NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R3Name = _dr["replica_server_name"].ToString();
-                        string ee2 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R3ToolTipSynchro = ee2;
-                        _DBAL.R3Synchro = this.ImageSyncDatabase(ee2, _mode == "1" ? "S" : "A");
+                        string _synchroR3 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R3ToolTipSynchro = _synchroR3;
+                        _DBAL.R3Synchro = this.ImageSyncDatabase(_synchroR3, _mode == "1" ? "S" : "A");
                         break;
 
                     case 3:
                         _DBAL.SetImageSomethingChanged(this.R4NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R4Name = _dr["replica_server_name"].ToString();
-                        string ee3 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R4ToolTipSynchro = ee3;
-                        _DBAL.R4Synchro = this.ImageSyncDatabase(ee3, _mode == "1" ? "S" : "A");
+                        string _synchroR4 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R4ToolTipSynchro = _synchroR4;
+                        _DBAL.R4Synchro = this.ImageSyncDatabase(_synchroR4, _mode == "1" ? "S" : "A");
                         break;
 
                     case 4:
                         _DBAL.SetImageSomethingChanged(this.R5NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R5Name = _dr["replica_server_name"].ToString();
-                        string ee4 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R5ToolTipSynchro = ee4;
-                        _DBAL.R5Synchro = this.ImageSyncDatabase(ee4, _mode == "1" ? "S" : "A");
+                        string _synchroR5 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R5ToolTipSynchro = _synchroR5;
+                        _DBAL.R5Synchro = this.ImageSyncDatabase(_synchroR5, _mode == "1" ? "S" : "A");
                         break;
 
                     case 5:
                         _DBAL.SetImageSomethingChanged(this.R6NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R6Name = _dr["replica_server_name"].ToString();
-                        string ee5 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R6ToolTipSynchro = ee5;
-                        _DBAL.R6Synchro = this.ImageSyncDatabase(ee5, _mode == "1" ? "S" : "A");
+                        string _synchroR6 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R6ToolTipSynchro = _synchroR6;
+                        _DBAL.R6Synchro = this.ImageSyncDatabase(_synchroR6, _mode == "1" ? "S" : "A");
                         break;
                     case 6:
                         _DBAL.SetImageSomethingChanged(this.R7NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R7Name = _dr["replica_server_name"].ToString();
-                        string ee6 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R7ToolTipSynchro = ee6;
-                        _DBAL.R7Synchro = this.ImageSyncDatabase(ee6, _mode == "1" ? "S" : "A");
+                        string _synchroR7 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R7ToolTipSynchro = _synchroR7;
+                        _DBAL.R7Synchro = this.ImageSyncDatabase(_synchroR7, _mode == "1" ? "S" : "A");
                         break;
                     case 7:
                         _DBAL.SetImageSomethingChanged(this.R8NamePrevious, _dr["replica_server_name"].ToString());
                         _DBAL.R8Name = _dr["replica_server_name"].ToString();
-                        string ee7 = _dr["synchronization_state_desc"].ToString();
-                        _DBAL.R8ToolTipSynchro = ee7;
-                        _DBAL.R8Synchro = this.ImageSyncDatabase(ee7, _mode == "1" ? "S" : "A");
+                        string _synchroR8 = _dr["synchronization_state_desc"].ToString();
+                        _DBAL.R8ToolTipSynchro = _synchroR8;
+                        _DBAL.R8Synchro = this.ImageSyncDatabase(_synchroR8, _mode == "1" ? "S" : "A");
                         break;
                     default:
                         break;
