@@ -74,8 +74,8 @@ namespace QuaviTro
             ObjectCache cache = MemoryCache.Default;
             // The lookup from name and server to id is cached for the life of the process. The
             // default CacheItemPolicy sets no expiration.
-            var object1 = cache["InstanceID-" + nom + "-" + serveur.ToString()];
-            if (object1 == null)
+            var idEnCache = cache["InstanceID-" + nom + "-" + serveur.ToString()];
+            if (idEnCache == null)
             {
                 K_Sql sql = new K_Sql();
                 sql.OuvreConnection();
@@ -88,7 +88,7 @@ namespace QuaviTro
                 if (_id != 0) cache.Add(new CacheItem("InstanceID-" + nom + "-" + serveur.ToString(), _id), new CacheItemPolicy());
             }
             else
-                _id = (int)object1;
+                _id = (int)idEnCache;
 
             // Charger
             ChargerConstructeur();
@@ -106,8 +106,8 @@ namespace QuaviTro
             ObjectCache cache = MemoryCache.Default;
             // The cache holds one fully loaded K_Instance per id. On a hit only its connection
             // fields are copied, so each caller still gets its own object.
-            K_Instance object1 = cache["InstanceFULL-" + _id.ToString()] as K_Instance;
-            if (object1 == null)
+            K_Instance instanceEnCache = cache["InstanceFULL-" + _id.ToString()] as K_Instance;
+            if (instanceEnCache == null)
             {
                 K_Sql sql = new K_Sql();
                 sql.OuvreConnection();
@@ -135,14 +135,14 @@ namespace QuaviTro
             }
             else
             {
-                _name = object1.Name;
-                _description = object1.Description;
-                _ipName = object1.IpName;
-                _ipPort = object1.IpPort;
-                _authMode = object1.AuthMode;
-                _authUser = object1.AuthUser;
-                _authPsw = object1.AuthPsw;
-                _k_serveur_id = object1.K_serveur_id;
+                _name = instanceEnCache.Name;
+                _description = instanceEnCache.Description;
+                _ipName = instanceEnCache.IpName;
+                _ipPort = instanceEnCache.IpPort;
+                _authMode = instanceEnCache.AuthMode;
+                _authUser = instanceEnCache.AuthUser;
+                _authPsw = instanceEnCache.AuthPsw;
+                _k_serveur_id = instanceEnCache.K_serveur_id;
             }
         }
         #endregion
@@ -2240,10 +2240,10 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
 
                 // Only databases KMO reports as distributors are read, for a window starting 24
                 // hours before the local time.
-                IEnumerable<MSSQLSMO.Database> _service = _server.Databases.Cast<MSSQLSMO.Database>().Where(d => KMO.KDatabase.IsDistributor(d));
+                IEnumerable<MSSQLSMO.Database> _distributeurs = _server.Databases.Cast<MSSQLSMO.Database>().Where(d => KMO.KDatabase.IsDistributor(d));
 
                 // Pour chaque base
-                foreach (MSSQLSMO.Database _db in _service)
+                foreach (MSSQLSMO.Database _db in _distributeurs)
                 {
                     // Navication dans la réplication (erreur)
                     monRetour.Merge(KMO.KDatabase.GetReplicationErrorLog(_db, DateTime.Now.AddHours(-24)));
@@ -2279,10 +2279,10 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
                 MSSQLSMO.Server _server = this.GetServer();
 
                 // Naviguer dans les bases de données
-                IEnumerable<MSSQLSMO.Database> _service = _server.Databases.Cast<MSSQLSMO.Database>().Where(d => KMO.KDatabase.IsDistributor(d));
+                IEnumerable<MSSQLSMO.Database> _distributeurs = _server.Databases.Cast<MSSQLSMO.Database>().Where(d => KMO.KDatabase.IsDistributor(d));
 
                 // Trouver les noms
-                liste = _service.Select(d => d.Name).ToList();
+                liste = _distributeurs.Select(d => d.Name).ToList();
             }
             catch (Exception ex)
             {
