@@ -69,16 +69,16 @@ namespace QuaviTro
         public void ChargerConstructeur()
         {
             ObjectCache cache = MemoryCache.Default;
-            QuaviTro.K_Serveur s = cache["ServeurFULL-" + _id.ToString()] as QuaviTro.K_Serveur;
+            K_Serveur s = cache["ServeurFULL-" + _id.ToString()] as K_Serveur;
 
             if (s == null)
             {
-                K_Sql bLL = new K_Sql();
+                K_Sql sql = new K_Sql();
                 try
                 {
-                    bLL.OuvreConnection();
+                    sql.OuvreConnection();
 
-                    DataTable dt = bLL.K_Serveur_Constructeur(_id);
+                    DataTable dt = sql.K_Serveur_Constructeur(_id);
                     // If several rows come back, the last one wins. If there are none, the fields
                     // stay at their defaults and the object is still cached.
                     for (int i = 0; i < dt.Rows.Count; i++)
@@ -91,7 +91,7 @@ namespace QuaviTro
                 }
                 finally
                 {
-                    bLL.FermeConnection();
+                    sql.FermeConnection();
                 }
 
                 cache.Add(new CacheItem("ServeurFULL-" + _id.ToString(), this), new CacheItemPolicy());
