@@ -124,10 +124,10 @@ namespace QuaviTro
             // The view name is the part after the last dot, or the whole name if there is no dot.
             // An unknown database or view makes these indexers return null, and the next access
             // throws NullReferenceException.
-            View myDb = _mySmoInstance.Databases[_dbName].Views[_nom.Substring(_nom.LastIndexOf(".") + 1), _schema];
+            View maVue = _mySmoInstance.Databases[_dbName].Views[_nom.Substring(_nom.LastIndexOf(".") + 1), _schema];
             // Script() returns one string per batch, and ConstructeurScript joins them into one
             // text.
-            string script = ToolBox.ConstructeurScript(myDb.Script());
+            string script = ToolBox.ConstructeurScript(maVue.Script());
             _maConnect.Deconnecter();
             return script;
         }
