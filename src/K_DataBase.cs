@@ -70,7 +70,6 @@ namespace QuaviTro
 
         public DataTable GetBuffer()
         {
-            string _erreur = string.Empty;
             Database db = this.maDb();
             if (db != null)
             {
@@ -233,7 +232,7 @@ order by reserved desc";
         {
             try
             {
-                DataTable dt = KMO.KDatabase.GetDuplicatedIndex(maDb()); ;
+                DataTable dt = KMO.KDatabase.GetDuplicatedIndex(maDb());
                 return dt;
             }
             catch (Exception ex)
@@ -566,9 +565,8 @@ order by reserved desc";
                     rt.Add(new K_Shema(sch.Name));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string _message = ex.Message;
             }
             finally
             {

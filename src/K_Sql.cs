@@ -93,8 +93,7 @@ namespace QuaviTro
         }
 
         /// <summary>
-        /// The exception is caught and ignored, and the message is kept only in a local variable.
-        /// The caller sees a connection that may not be open.
+        /// The exception is caught and ignored. The caller sees a connection that may not be open.
         /// </summary>
         public void OuvreConnection(K_Instance i, string _dB)
         {
@@ -103,9 +102,8 @@ namespace QuaviTro
                 _maConn = new SqlConnection(i.ChaineConnexion(_dB));
                 _maConn.Open();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var _message = ex.Message;
             }
         }
 

@@ -55,7 +55,7 @@ namespace QuaviTro
             try
             {
                 _mySql.OuvreConnection();
-                DataTable _myDT = _mySql.ListeDesGroupesLibelle(); ;
+                DataTable _myDT = _mySql.ListeDesGroupesLibelle();
                 return _myDT;
             }
             catch (Exception)
