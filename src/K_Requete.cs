@@ -67,7 +67,7 @@ namespace QuaviTro
             
             foreach (string mot in lEntree)
             {
-                if (mot != string.Empty && mot != "")
+                if (mot != string.Empty)
                 {
                     // A statement-start keyword gets an extra line break only at top level, so
                     // subqueries stay inside their parentheses. Words like select are also in
@@ -200,7 +200,7 @@ namespace QuaviTro
 
             List<string> lEntre = new List<string>(listeInchangé);
             // Consecutive spaces produce empty entries, which are dropped here.
-            return lEntre.Where(s => s != string.Empty).Select(s => s).ToList();
+            return lEntre.Where(s => s != string.Empty).ToList();
         }
         private string EpurerParentheseFinal(string requete)
         {
