@@ -107,7 +107,7 @@ namespace QuaviTro
         {
             // The same helper supplies both salt and IV, so its length must stay equal to Keysize
             // / 8.
-            var randomBytes = new byte[32];
+            var randomBytes = new byte[Keysize / 8];
             // 32 Bytes will give us 256 bits.
             using (var rngCsp = new RNGCryptoServiceProvider())
             {
