@@ -122,8 +122,8 @@ namespace QuaviTro
             _runTime = _runTime.Substring(_runTime.Length - 6, 6);
             int heure = int.Parse(_runTime.Substring(0, 2));
             int minute = int.Parse(_runTime.Substring(2, 2));
-            int secende = int.Parse(_runTime.Substring(4, 2));
-            DateTime DateDebut = new DateTime(Annee, Mois, Jour, heure, minute, secende);
+            int seconde = int.Parse(_runTime.Substring(4, 2));
+            DateTime DateDebut = new DateTime(Annee, Mois, Jour, heure, minute, seconde);
             return DateDebut;
         }
 
