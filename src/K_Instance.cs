@@ -1111,9 +1111,9 @@ where a.LastBackUpTime is null or a.LastBackUpTime < dateadd(DAY, " + _jour.ToSt
         public MSSQLSMO.Server GetServer()
         {
             // Variables
-            SMOConnection sV = new SMOConnection(this);
+            SMOConnection maConnection = new SMOConnection(this);
             // Each call builds a new SMOConnection and SMO Server. Nothing here disconnects them.
-            MSSQLSMO.Server maServeur = new MSSQLSMO.Server(sV.MaConnection);
+            MSSQLSMO.Server maServeur = new MSSQLSMO.Server(maConnection.MaConnection);
 
             // Retourner maServeur
             return maServeur;
